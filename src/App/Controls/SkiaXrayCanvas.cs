@@ -1,7 +1,9 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
+using Avalonia.Platform;
 using Avalonia.Rendering.SceneGraph;
+using Avalonia.Skia;
 
 using ClinicAgent.Core.Annotations;
 using ClinicAgent.Core.ImageViewer;
@@ -49,6 +51,19 @@ public class SkiaXrayCanvas : Control
         public Rect Bounds => _bounds;
 
         public void Dispose() { }
+
+        public bool HitTest(Point p) => _bounds.Contains(p);
+
+        public void Render(ImmediateDrawingContext context)
+        {
+            var leaseFeature = context.TryGetFeature<ISkiaSharpApiLeaseFeature>();
+            if (leaseFeature == null) return;
+
+            using var lease = leaseFeature.Lease();
+            SkiaXrayRenderer.Render(lease.SkCanvas, _owner.Document!, _owner.Transform, _owner.Adjustments,
+                _owner.Annotations, _owner.ActiveAnnotation, (float)_bounds.Width, (float)_bounds.Height);
+        }
+
         /// <summary>
         /// Never equal to another operation, so Avalonia treats each frame's operation as changed
         /// and repaints it.

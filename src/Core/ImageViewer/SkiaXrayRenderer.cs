@@ -28,9 +28,9 @@ public static class SkiaXrayRenderer
         var matrix = transform.ToSKMatrix(canvasWidth, canvasHeight, imgW, imgH);
 
         canvas.Save();
-        // SetMatrix replaces the matrix, which assumes the caller's canvas has no transform that
-        // needs keeping.
-        canvas.SetMatrix(matrix);
+        // Concatenated, so the control's own offset in the window is kept, as it is for the
+        // annotations drawn below.
+        canvas.Concat(ref matrix);
 
         // Draw the X-ray image with adjustments (colour filter)
         using var paint = new SKPaint
