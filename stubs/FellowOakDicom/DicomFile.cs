@@ -25,7 +25,7 @@ public class DicomFile
     /// <summary>
     /// Reads a Part 10 file: 128-byte preamble, "DICM", the group 0002 meta header in Explicit VR
     /// Little Endian, then the data set in the header's transfer syntax. Data without the
-    /// preamble is read as a bare Implicit VR Little Endian data set.
+    /// preamble is read as a bare Little Endian data set.
     /// </summary>
     public static DicomFile Open(Stream stream)
     {
@@ -34,7 +34,13 @@ public class DicomFile
         var data = buffer.GetBuffer().AsSpan(0, (int)buffer.Length);
 
         if (data.Length < 132 || !data.Slice(128, 4).SequenceEqual("DICM"u8))
-            return new DicomFile(DicomCodec.Read(data, DicomTransferSyntax.ImplicitVRLittleEndian));
+        {
+            // A bare data set: explicit VR when a VR's two capitals follow the first tag.
+            var explicitVR = data.Length > 6 && char.IsAsciiLetterUpper((char)data[4]) && char.IsAsciiLetterUpper((char)data[5]);
+            return new DicomFile(DicomCodec.Read(data, explicitVR
+                ? DicomTransferSyntax.ExplicitVRLittleEndian
+                : DicomTransferSyntax.ImplicitVRLittleEndian));
+        }
 
         var position = 132;
         var meta = DicomCodec.ReadDataset(data, ref position, data.Length,
