@@ -143,7 +143,7 @@ public partial class RecentUploadsWindow : Window
         });
         nameRow.Children.Add(new Border
         {
-            Background = Avalonia.Media.SolidColorBrush.Parse(statusColor + "20"),
+            Background = Avalonia.Media.SolidColorBrush.Parse("#20" + statusColor.TrimStart('#')),
             CornerRadius = new CornerRadius(4),
             Padding = new Thickness(6, 2),
             Child = new TextBlock

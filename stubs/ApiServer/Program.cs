@@ -50,6 +50,7 @@ public static class Server
 
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls(url);
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
 
         IResult Error(int status, string message) => Results.Json(new ErrorResponse { Error = message }, statusCode: status);
