@@ -1,0 +1,110 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using ClinicAgent.App;
+using ClinicAgent.App.Controls;
+using ClinicAgent.Core.ImageViewer;
+using SkiaSharp;
+using Xunit;
+using static ClinicAgent.Tests.TestSupport;
+
+namespace ClinicAgent.Tests;
+
+public class ViewerTests
+{
+    private static SKColor PixelAt(WriteableBitmap frame, Point point)
+    {
+        using var buffer = frame.Lock();
+        var bytes = new byte[4];
+        System.Runtime.InteropServices.Marshal.Copy(
+            buffer.Address + (int)point.Y * buffer.RowBytes + (int)point.X * 4, bytes, 0, 4);
+        return buffer.Format == Avalonia.Platform.PixelFormat.Rgba8888
+            ? new SKColor(bytes[0], bytes[1], bytes[2])
+            : new SKColor(bytes[2], bytes[1], bytes[0]);
+    }
+
+    [AvaloniaFact]
+    public void Viewer_draws_the_image_in_place_and_measures_with_the_sensor_calibration()
+    {
+        var path = WritePng(Directory.CreateTempSubdirectory().FullName, "red.png", 400, 300, SKColors.Red);
+        var window = new XrayViewerWindow(path, mmPerPixel: 0.1f);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var canvas = window.FindControl<SkiaXrayCanvas>("XrayCanvas")!;
+        float width = (float)canvas.Bounds.Width, height = (float)canvas.Bounds.Height;
+
+        // The image's corners, in window coordinates: just inside is red; beside the image, in the
+        // margin the fit leaves, is the background.
+        Point InWindow(float x, float y)
+        {
+            var p = canvas.Transform.ImageToCanvas(new SKPoint(x, y), width, height, 400, 300);
+            return canvas.TranslatePoint(new Point(p.X, p.Y), window)!.Value;
+        }
+        var topLeft = InWindow(0, 0);
+        var bottomRight = InWindow(400, 300);
+        var margin = topLeft.X > 3 ? new Point(-3, 3) : new Point(3, -3);
+        var frame = window.CaptureRenderedFrame()!;
+        Assert.Equal(SKColors.Red, PixelAt(frame, topLeft + new Point(3, 3)));
+        Assert.Equal(SKColors.Red, PixelAt(frame, bottomRight - new Point(3, 3)));
+        Assert.Equal(new SKColor(30, 30, 30), PixelAt(frame, topLeft + margin));
+
+        Click(window.FindControl<Button>("BtnToolLine")!);
+        var start = canvas.TranslatePoint(new Point(width / 2, height / 2), window)!.Value;
+        window.MouseDown(start, MouseButton.Left);
+        window.MouseMove(start + new Point(200, 0));
+        window.MouseUp(start + new Point(200, 0), MouseButton.Left);
+
+        var fitScale = Math.Min(width / 400f, height / 300f);
+        var items = window.FindControl<ListBox>("AnnotationList")!.ItemsSource!.Cast<string>();
+        Assert.Equal($"Line: {200f / fitScale * 0.1f:F1} mm", Assert.Single(items));
+    }
+
+    [Fact]
+    public void Dicom_files_decode_to_their_size_and_grey_levels()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        // 16-bit MONOCHROME2, 12 bits stored: a ramp from 0 to 4095 across 64 columns.
+        var ramp = Enumerable.Range(0, 48).SelectMany(_ => Enumerable.Range(0, 64)
+            .SelectMany(x => BitConverter.GetBytes((ushort)(x * 4095 / 63)))).ToArray();
+        File.WriteAllBytes(Path.Combine(folder, "ramp.raw"), ramp);
+        File.WriteAllText(Path.Combine(folder, "ramp.dump"), $$"""
+            (0008,0016) UI =SecondaryCaptureImageStorage
+            (0008,0018) UI [1.2.826.0.1.3680043.9.1]
+            (0010,0020) LO [1001]
+            (0028,0002) US 1
+            (0028,0004) CS [MONOCHROME2]
+            (0028,0010) US 48
+            (0028,0011) US 64
+            (0028,0100) US 16
+            (0028,0101) US 12
+            (0028,0102) US 11
+            (0028,0103) US 0
+            (7fe0,0010) OW ={{Path.Combine(folder, "ramp.raw")}}
+            """);
+        foreach (var (option, name) in new[] { ("+te", "ramp-le.dcm"), ("+tb", "ramp-be.dcm"), ("+ti", "ramp-implicit.dcm") })
+        {
+            Dcmtk("dump2dcm", "-q", option, Path.Combine(folder, "ramp.dump"), Path.Combine(folder, name));
+            using var document = XrayImageDocument.LoadFromFile(Path.Combine(folder, name));
+            Assert.Equal((64, 48), (document.PixelWidth, document.PixelHeight));
+            Assert.Equal(SKColors.Black, document.OriginalBitmap.GetPixel(0, 10));
+            Assert.Equal(SKColors.White, document.OriginalBitmap.GetPixel(63, 10));
+        }
+
+        // 8-bit: a PNG made a DICOM file by img2dcm (JPEG), then decompressed by dcmdjpeg.
+        var jpeg = Path.Combine(folder, "grey.jpg");
+        using (var bitmap = new SKBitmap(new SKImageInfo(32, 16, SKColorType.Gray8)))
+        {
+            bitmap.Erase(new SKColor(128, 128, 128));
+            File.WriteAllBytes(jpeg, bitmap.Encode(SKEncodedImageFormat.Jpeg, 100).ToArray());
+        }
+        Dcmtk("img2dcm", "-q", jpeg, Path.Combine(folder, "grey-jpeg.dcm"));
+        Dcmtk("dcmdjpeg", "-q", Path.Combine(folder, "grey-jpeg.dcm"), Path.Combine(folder, "grey.dcm"));
+        using var grey = XrayImageDocument.LoadFromFile(Path.Combine(folder, "grey.dcm"));
+        Assert.Equal((32, 16), (grey.PixelWidth, grey.PixelHeight));
+        Assert.InRange(grey.OriginalBitmap.GetPixel(5, 5).Red, 126, 130);
+    }
+}
