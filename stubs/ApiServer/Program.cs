@@ -46,7 +46,7 @@ public static class Server
         var resetCodes = new Dictionary<string, string>();
         var gate = new object();
         Directory.CreateDirectory(Path.Combine(dataDir, "uploads"));
-        Directory.CreateDirectory(Path.Combine(dataDir, "updates"));
+        var updatesDir = Directory.CreateDirectory(Path.Combine(dataDir, "updates")).FullName;
 
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls(url);
@@ -197,9 +197,10 @@ public static class Server
 
         agent.MapPost("/pin-reset/request", (HttpContext ctx) =>
         {
+            var user = Authorized(ctx)!.UserId;
             var code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
-            lock (gate) resetCodes[Authorized(ctx)!.UserId] = code;
-            Console.WriteLine($"PIN reset code for {Authorized(ctx)!.UserId}: {code}");
+            lock (gate) resetCodes[user] = code;
+            Console.WriteLine($"PIN reset code for {user}: {code}");
             return Results.Ok();
         });
 
@@ -220,10 +221,10 @@ public static class Server
         agent.MapGet("/update/check", (string? version) =>
         {
             var current = Version.TryParse(version, out var v) ? v : new Version(0, 0);
-            var newest = Directory.GetFiles(Path.Combine(dataDir, "updates"), "*.zip")
+            var newest = Directory.GetFiles(updatesDir, "*.zip")
                 .Select(ZipVersion).Where(z => z is not null && z > current).Max();
             if (newest is null) return Results.NoContent();
-            var notes = Path.Combine(dataDir, "updates", $"{newest}.txt");
+            var notes = Path.Combine(updatesDir, $"{newest}.txt");
             return Results.Json(new UpdateCheckResponse
             {
                 Version = newest.ToString(), Mandatory = false, DownloadUrl = $"api/agent/update/download/{newest}",
@@ -233,10 +234,11 @@ public static class Server
 
         agent.MapGet("/update/download/{version}", (string version) =>
         {
-            var zip = Path.Combine(dataDir, "updates", $"{ZipVersion(version + ".zip")}.zip");
-            return ZipVersion(zip) is null || !File.Exists(zip)
-                ? Error(404, "No such update")
-                : Results.File(zip, "application/zip");
+            // Only a version names a file, so no other path can be asked for.
+            var zip = Path.Combine(updatesDir, $"{version}.zip");
+            return Version.TryParse(version, out _) && File.Exists(zip)
+                ? Results.File(zip, "application/zip")
+                : Error(404, "No such update");
         });
 
         app.Start();

@@ -42,8 +42,6 @@ public class DicomDataset : IEnumerable<DicomTag>
 
     internal DicomElement? Find(DicomTag tag) => _elements.GetValueOrDefault(tag);
 
-    public bool Contains(DicomTag tag) => _elements.ContainsKey(tag);
-
     /// <summary>Adds or replaces a value given as text; multiple values are separated by '\'.</summary>
     public DicomDataset Add(DicomTag tag, string value)
     {
@@ -76,7 +74,7 @@ public class DicomDataset : IEnumerable<DicomTag>
             "SS" when element.Data.Length >= 2 => BinaryPrimitives.ReadInt16LittleEndian(element.Data),
             "UL" when element.Data.Length >= 4 => BinaryPrimitives.ReadUInt32LittleEndian(element.Data),
             "SL" when element.Data.Length >= 4 => BinaryPrimitives.ReadInt32LittleEndian(element.Data),
-            _ when StringVRs.Contains(element.VR) => DecodeText(element.VR, element.Data).Split('\\')[0],
+            _ when StringVRs.Contains(element.VR) => DecodeText(element.Data).Split('\\')[0],
             _ => null,
         };
         if (first is string text && typeof(T) != typeof(string))
@@ -113,7 +111,7 @@ public class DicomDataset : IEnumerable<DicomTag>
         return [.. bytes, vr == "UI" ? (byte)0 : (byte)' '];
     }
 
-    internal static string DecodeText(string vr, byte[] data) =>
+    internal static string DecodeText(byte[] data) =>
         Encoding.UTF8.GetString(data).TrimEnd('\0', ' ');
 
     public IEnumerator<DicomTag> GetEnumerator() => _elements.Keys.GetEnumerator();

@@ -18,8 +18,10 @@ public class DicomFile
     }
 
     /// <summary>The syntax the data set was read in; compressed ones keep their fragments.</summary>
-    internal DicomTransferSyntax TransferSyntax =>
-        DicomTransferSyntax.Parse(FileMetaInfo.GetSingleValueOrDefault(DicomTag.TransferSyntaxUID,
+    internal DicomTransferSyntax TransferSyntax => SyntaxOf(FileMetaInfo);
+
+    private static DicomTransferSyntax SyntaxOf(DicomDataset meta) =>
+        DicomTransferSyntax.Parse(meta.GetSingleValueOrDefault(DicomTag.TransferSyntaxUID,
             DicomTransferSyntax.ExplicitVRLittleEndian.UID.UID));
 
     /// <summary>
@@ -45,8 +47,7 @@ public class DicomFile
         var position = 132;
         var meta = DicomCodec.ReadDataset(data, ref position, data.Length,
             DicomTransferSyntax.ExplicitVRLittleEndian, stopAtGroup: 0x0002);
-        var file = new DicomFile(meta, new DicomDataset());
-        var dataset = DicomCodec.ReadDataset(data, ref position, data.Length, file.TransferSyntax, null);
+        var dataset = DicomCodec.ReadDataset(data, ref position, data.Length, SyntaxOf(meta), null);
         return new DicomFile(meta, dataset);
     }
 

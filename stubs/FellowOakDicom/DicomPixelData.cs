@@ -8,15 +8,9 @@ namespace FellowOakDicom.Imaging
         private readonly byte[] _data;
         private readonly int _frameSize;
 
-        public int Width { get; }
-        public int Height { get; }
-        public int NumberOfFrames => _frameSize == 0 ? 0 : _data.Length / _frameSize;
-
-        private DicomPixelData(byte[] data, int width, int height, int frameSize)
+        private DicomPixelData(byte[] data, int frameSize)
         {
             _data = data;
-            Width = width;
-            Height = height;
             _frameSize = frameSize;
         }
 
@@ -32,7 +26,7 @@ namespace FellowOakDicom.Imaging
             int bitsAllocated = dataset.GetSingleValueOrDefault(DicomTag.BitsAllocated, 16);
             int samples = dataset.GetSingleValueOrDefault(DicomTag.SamplesPerPixel, 1);
             var frameSize = (int)((long)width * height * samples * bitsAllocated / 8);
-            return new DicomPixelData(element.Data, width, height, frameSize);
+            return new DicomPixelData(element.Data, frameSize);
         }
 
         public PixelFrame GetFrame(int frame)

@@ -24,7 +24,6 @@ public sealed class DicomTag : IEquatable<DicomTag>, IComparable<DicomTag>
     public static readonly DicomTag CommandField = new(0x0000, 0x0100, "US");
     public static readonly DicomTag MessageID = new(0x0000, 0x0110, "US");
     public static readonly DicomTag MessageIDBeingRespondedTo = new(0x0000, 0x0120, "US");
-    public static readonly DicomTag Priority = new(0x0000, 0x0700, "US");
     public static readonly DicomTag CommandDataSetType = new(0x0000, 0x0800, "US");
     public static readonly DicomTag Status = new(0x0000, 0x0900, "US");
     public static readonly DicomTag AffectedSOPInstanceUID = new(0x0000, 0x1000, "UI");

@@ -74,10 +74,6 @@ namespace FellowOakDicom.Network
         public static readonly DicomStatus Pending = new(0xFF00, "Pending");
         public static readonly DicomStatus ProcessingFailure = new(0x0110, "Processing Failure");
 
-        internal static DicomStatus FromCode(ushort code) =>
-            new[] { Success, Pending, ProcessingFailure }.FirstOrDefault(s => s.Code == code)
-            ?? new DicomStatus(code, $"Status 0x{code:X4}");
-
         public override string ToString() => Name;
     }
 }

@@ -18,10 +18,9 @@ namespace NTwain.Data
         public string Manufacturer { get; set; } = "";
         public string ProductFamily { get; set; } = "";
         public string ProductName { get; set; } = "";
-        public DataGroups DataGroup { get; private set; }
 
         public static TWIdentity CreateFromAssembly(DataGroups group, Assembly assembly) =>
-            new() { DataGroup = group, ProductName = assembly.GetName().Name ?? "" };
+            new() { ProductName = assembly.GetName().Name ?? "" };
     }
 
     public class TWVersion
@@ -32,9 +31,9 @@ namespace NTwain.Data
 
 namespace NTwain
 {
-    public class WindowsFormsMessageLoopHook(IntPtr handle)
+    public class WindowsFormsMessageLoopHook
     {
-        public IntPtr Handle { get; } = handle;
+        public WindowsFormsMessageLoopHook(IntPtr handle) { }
     }
 
     public class TransferReadyEventArgs : EventArgs { }
@@ -74,9 +73,10 @@ namespace NTwain
         public ReturnCode Close() => ReturnCode.Success;
     }
 
-    public class TwainSession(TWIdentity appId)
+    public class TwainSession
     {
-        public TWIdentity AppId { get; } = appId;
+        public TwainSession(TWIdentity appId) { }
+
         /// <summary>TWAIN state: 1 before the session opens, 3 once open.</summary>
         public int State { get; private set; } = 1;
         public DataSource? DefaultSource => null;

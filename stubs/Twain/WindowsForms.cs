@@ -14,13 +14,12 @@ namespace System.Windows.Forms
         public string Text { get; set; } = "";
         public FormWindowState WindowState { get; set; }
         public bool ShowInTaskbar { get; set; } = true;
-        public bool Visible { get; private set; }
         public bool IsDisposed { get; private set; }
         public IntPtr Handle { get; } = new(Random.Shared.Next(1, int.MaxValue));
 
         public event EventHandler? Load;
 
-        public void Hide() => Visible = false;
+        public void Hide() { }
 
         public void Close()
         {
@@ -46,7 +45,6 @@ namespace System.Windows.Forms
         internal void RunLoop()
         {
             _loopThreadId = Environment.CurrentManagedThreadId;
-            Visible = true;
             Load?.Invoke(this, EventArgs.Empty);
             foreach (var action in _queue.GetConsumingEnumerable())
                 action();

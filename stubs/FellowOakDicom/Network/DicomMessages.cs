@@ -117,8 +117,4 @@ public interface IDicomCFindProvider
     IAsyncEnumerable<DicomCFindResponse> OnCFindRequestAsync(DicomCFindRequest request);
 }
 
-public interface IDicomServer : IDisposable
-{
-    int Port { get; }
-    bool IsListening { get; }
-}
+public interface IDicomServer : IDisposable;

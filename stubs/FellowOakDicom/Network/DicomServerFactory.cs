@@ -33,16 +33,12 @@ internal sealed class DicomServer<T> : IDicomServer where T : DicomService, IDic
     private readonly HashSet<TcpClient> _clients = [];
     private volatile bool _disposed;
 
-    public int Port { get; }
-    public bool IsListening => !_disposed;
-
     public DicomServer(IPAddress address, int port, object? userState, DicomServiceDependencies dependencies)
     {
         _userState = userState;
         _dependencies = dependencies;
         _listener = new TcpListener(address, port);
         _listener.Start();
-        Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         _ = AcceptLoopAsync();
     }
 

@@ -25,15 +25,11 @@ public abstract class DicomService
     {
         _networkStream = stream;
         _stream = stream.AsStream();
-        FallbackEncoding = fallbackEncoding;
         Logger = log;
-        Dependencies = dependencies;
     }
 
     public object? UserState { get; set; }
-    public Encoding FallbackEncoding { get; }
     protected ILogger Logger { get; }
-    protected DicomServiceDependencies Dependencies { get; }
 
     private IDicomServiceProvider Provider => (IDicomServiceProvider)this;
 
