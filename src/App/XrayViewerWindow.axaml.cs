@@ -98,11 +98,12 @@ namespace ClinicAgent.App {
         {
             try
             {
-                // The previous document is disposed before a new one replaces it, so its bitmap is
-                // freed.
-                _document?.Dispose();
-                _document =
+                var document =
                 global::ClinicAgent.Core.ImageViewer.XrayImageDocument.LoadFromFile(filePath);
+                // The previous document is disposed only once the new one has loaded, so its bitmap
+                // is freed and a failed open leaves the current image showing.
+                _document?.Dispose();
+                _document = document;
                 XrayCanvas.Document = _document;
                 XrayCanvas.Transform.FitToCanvas(
                 (float)XrayCanvas.Bounds.Width,
@@ -122,10 +123,11 @@ namespace ClinicAgent.App {
         {
             try
             {
-                _document?.Dispose();
-                _document =
+                var document =
                 global::ClinicAgent.Core.ImageViewer.XrayImageDocument.LoadFromBytes(data,
                 mimeType);
+                _document?.Dispose();
+                _document = document;
                 XrayCanvas.Document = _document;
                 UpdateImageInfo();
                 XrayCanvas.Redraw();
@@ -158,7 +160,13 @@ namespace ClinicAgent.App {
         }
         private void OnActualSize(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
         {
+            if (_document == null) return;
+            // Scale multiplies the fit scale, so 1:1 is its inverse: the length one image pixel
+            // takes in the fit view, whatever the rotation.
             XrayCanvas.Transform.Scale = 1.0f;
+            var fit = XrayCanvas.Transform.ToSKMatrix((float)XrayCanvas.Bounds.Width,
+            (float)XrayCanvas.Bounds.Height, _document.PixelWidth, _document.PixelHeight);
+            XrayCanvas.Transform.Scale = 1.0f / fit.MapVector(1, 0).Length;
             XrayCanvas.Transform.OffsetX = 0;
             XrayCanvas.Transform.OffsetY = 0;
             UpdateZoomLabel();
@@ -714,6 +722,7 @@ namespace ClinicAgent.App {
                 StatusCalibration.Foreground = new global::Avalonia.Media.SolidColorBrush(
                 global::Avalonia.Media.Color.Parse("#10B981"));
                 CalibrationInfo.Text = $"Scale: {_calibration.MmPerPixel:F4} mm per pixel";
+                UpdateAnnotationList();
                 XrayCanvas.Redraw();
             }
         }

@@ -1,12 +1,9 @@
 using System.Collections.Concurrent;
 using System.IO.Compression;
-using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Platform;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
-using Avalonia.Platform.Storage;
 using ClinicAgent.App;
 using ClinicAgent.Core.ApiClient;
 using ClinicAgent.Core.Dicom;
@@ -21,42 +18,11 @@ namespace ClinicAgent.Tests;
 
 public class CalibrationAndUpdateTests
 {
-    /// <summary>
-    /// A file picker that always picks one file (headless windows have none); Avalonia's interface
-    /// is not for user code, so a proxy stands in for it.
-    /// </summary>
-    public class PickOneFile : DispatchProxy, IStorageProviderFactory
-    {
-        private IStorageProvider _fallback = null!;
-        private IStorageFile _file = null!;
-
-        public static IStorageProviderFactory For(IStorageProvider fallback, IStorageFile file)
-        {
-            var proxy = Create<IStorageProvider, PickOneFile>();
-            ((PickOneFile)(object)proxy)._fallback = fallback;
-            ((PickOneFile)(object)proxy)._file = file;
-            return (PickOneFile)(object)proxy;
-        }
-
-        public IStorageProvider CreateProvider(TopLevel topLevel) => (IStorageProvider)(object)this;
-
-        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
-            method!.Name == nameof(IStorageProvider.OpenFilePickerAsync)
-                ? Task.FromResult<IReadOnlyList<IStorageFile>>([_file])
-                : method.Invoke(_fallback, args);
-    }
-
     [AvaloniaFact]
     public async Task Sensor_calibration_divides_the_active_area_by_the_image_size_and_is_saved_to_the_profile()
     {
         var image = WritePng(Directory.CreateTempSubdirectory().FullName, "sensor.png", 300, 500, SKColors.Gray);
-        var fallback = new Window().StorageProvider;
-        var file = (await fallback.TryGetFileFromPathAsync(new Uri(image)))!;
-        // Avalonia's own service locator, hidden from its reference assemblies, takes the picker.
-        var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable")!.GetValue(null)!;
-        var binding = locator.GetType().GetMethod("Bind")!.MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(locator, null)!;
-        binding.GetType().GetMethod("ToConstant")!.MakeGenericMethod(typeof(IStorageProviderFactory))
-            .Invoke(binding, [PickOneFile.For(fallback, file)]);
+        await PickOneFile.Install(image);
 
         var config = await LoggedInConfig();
         config.Profiles.Add(new RvgProfile { Name = "Room 1", WatchFolder = "/none", SensorWidthMm = 30, SensorHeightMm = 40 });

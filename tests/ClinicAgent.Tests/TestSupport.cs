@@ -2,10 +2,13 @@ extern alias ApiStandIn;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Controls.Platform;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using ClinicAgent.Models;
 using Microsoft.AspNetCore.Builder;
@@ -108,4 +111,35 @@ public static class TestSupport
         Xunit.Assert.True(process.ExitCode == 0, $"{tool} failed: {errors}");
         return output.Result + errors;
     }
+}
+
+/// <summary>
+/// A file picker that always picks one file (headless windows have none); Avalonia's interface
+/// is not for user code, so a proxy stands in for it.
+/// </summary>
+public class PickOneFile : DispatchProxy, IStorageProviderFactory
+{
+    private IStorageProvider _fallback = null!;
+    private IStorageFile _file = null!;
+
+    /// <summary>Every window made after this picks the file at <paramref name="path"/>.</summary>
+    public static async Task Install(string path)
+    {
+        var proxy = Create<IStorageProvider, PickOneFile>();
+        var picker = (PickOneFile)(object)proxy;
+        picker._fallback = new Avalonia.Controls.Window().StorageProvider;
+        picker._file = (await picker._fallback.TryGetFileFromPathAsync(new Uri(path)))!;
+        // Avalonia's own service locator, hidden from its reference assemblies, takes the picker.
+        var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable")!.GetValue(null)!;
+        var binding = locator.GetType().GetMethod("Bind")!.MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(locator, null)!;
+        binding.GetType().GetMethod("ToConstant")!.MakeGenericMethod(typeof(IStorageProviderFactory))
+            .Invoke(binding, [picker]);
+    }
+
+    public IStorageProvider CreateProvider(Avalonia.Controls.TopLevel topLevel) => (IStorageProvider)(object)this;
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+        method!.Name == nameof(IStorageProvider.OpenFilePickerAsync)
+            ? Task.FromResult<IReadOnlyList<IStorageFile>>([_file])
+            : method.Invoke(_fallback, args);
 }
