@@ -129,7 +129,11 @@ public partial class App : Application
         if (_locked || !_config.HasPin || string.IsNullOrEmpty(_config.AuthToken)) return;
         if (DateTime.UtcNow - _lastInput < TimeSpan.FromMinutes(_config.PinLockTimeoutMinutes)) return;
 
-        var hidden = _desktop.Windows.Where(w => w.IsVisible).ToList();
+        // Hiding a dialog ends its ShowDialog and it could only come back modeless, so the lock
+        // closes open dialogs as their Cancel would and hides the other windows.
+        var open = _desktop.Windows.Where(w => w.IsVisible).ToList();
+        var hidden = open.Where(w => !w.IsDialog).ToList();
+        foreach (var dialog in open.Except(hidden)) dialog.Close();
         foreach (var window in hidden) window.Hide();
         ShowLock(() =>
         {

@@ -165,7 +165,7 @@ public partial class RecentUploadsWindow : Window
             });
         }
 
-        var dateStr = upload.CreatedAt.ToString("MMM dd, HH:mm");
+        var dateStr = upload.CreatedAt.ToLocalTime().ToString("MMM dd, HH:mm");
         var detailStr = $"{sizeStr}  |  {dateStr}";
         if (!string.IsNullOrEmpty(upload.RvgProfile))
             detailStr += $"  |  {upload.RvgProfile}";

@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using ClinicAgent.Models;
 
 namespace ApiServer;
@@ -125,7 +126,7 @@ public static class Server
             var dicomId = headers["X-DICOM-PatientID"].ToString();
             var patient = session.Clinic.Patients.FirstOrDefault(p => dicomId.Length > 0
                 ? p.PatientNumber == dicomId
-                : name.Contains(p.PatientNumber));
+                : Regex.Matches(name, @"\d+").Any(m => m.Value == p.PatientNumber));
             var document = new Document
             {
                 Id = id, Owner = session, Name = name, Size = new FileInfo(path).Length,
