@@ -34,13 +34,19 @@ public class UploadJobsTests
         watcher.Start();
         Assert.True(watcher.GetProfileStatus("Room 1"));
 
+        // Files arrive whole by a rename: on Linux a copy's own file lock races the watcher's check.
+        void Drop(string source, string name)
+        {
+            File.Copy(source, source + ".staged", true);
+            File.Move(source + ".staged", Path.Combine(folder, name));
+        }
         var source = WritePng(Directory.CreateTempSubdirectory().FullName, "p1001_bitewing.png", 16, 16, new SKColor(1, 2, (byte)Random.Shared.Next(256)));
-        File.Copy(source, Path.Combine(folder, "p1001_bitewing.png"));
+        Drop(source, "p1001_bitewing.png");
         await WaitUntil(() => uploads.Count == 1, "upload");
         Assert.Equal(("p1001_bitewing.png", true), uploads[0]);
 
-        File.Copy(source, Path.Combine(folder, "copy.png"));
-        File.Copy(WritePng(folder + "-other", "scan.png", 9, 9, SKColors.Gray), Path.Combine(folder, "scan.png"));
+        Drop(source, "copy.png");
+        Drop(WritePng(folder + "-other", "scan.png", 9, 9, SKColors.Gray), "scan.png");
         await WaitUntil(() => uploads.Count == 2, "second upload");
         await Task.Delay(1000);
         Assert.Equal(("scan.png", false), uploads[1]);
