@@ -32,7 +32,8 @@ public class ViewerTests
     public async Task Viewer_draws_the_image_in_place_measures_zooms_to_1_to_1_and_survives_a_failed_open()
     {
         var path = WritePng(Directory.CreateTempSubdirectory().FullName, "red.png", 400, 300, SKColors.Red);
-        File.WriteAllText(Path.Combine(Path.GetDirectoryName(path)!, "notes.txt"), "no image");
+        var notes = Path.Combine(Path.GetDirectoryName(path)!, "notes.txt");
+        File.WriteAllText(notes, "no image");
         var window = new XrayViewerWindow(path, mmPerPixel: 0.1f);
         window.Show();
         Dispatcher.UIThread.RunJobs();
@@ -54,34 +55,36 @@ public class ViewerTests
         Assert.Equal(SKColors.Red, PixelAt(frame, bottomRight - new Point(3, 3)));
         Assert.Equal(new SKColor(30, 30, 30), PixelAt(frame, topLeft + margin));
 
-        Click(window.FindControl<Button>("BtnToolLine")!);
+        // A 200-screen-pixel drag from the canvas centre with the given tool.
         var start = canvas.TranslatePoint(new Point(width / 2, height / 2), window)!.Value;
-        window.MouseDown(start, MouseButton.Left);
-        window.MouseMove(start + new Point(200, 0));
-        window.MouseUp(start + new Point(200, 0), MouseButton.Left);
+        void DrawLine(string tool)
+        {
+            Click(window.FindControl<Button>(tool)!);
+            window.MouseDown(start, MouseButton.Left);
+            window.MouseMove(start + new Point(200, 0));
+            window.MouseUp(start + new Point(200, 0), MouseButton.Left);
+        }
+        string Listed() => Assert.Single(window.FindControl<ListBox>("AnnotationList")!.ItemsSource!.Cast<string>());
 
+        DrawLine("BtnToolLine");
         var fitScale = Math.Min(width / 400f, height / 300f);
-        var items = window.FindControl<ListBox>("AnnotationList")!.ItemsSource!.Cast<string>();
-        Assert.Equal($"Line: {200f / fitScale * 0.1f:F1} mm", Assert.Single(items));
+        Assert.Equal($"Line: {200f / fitScale * 0.1f:F1} mm", Listed());
 
         // Calibrating by the same line as 10 mm relists it at 10 mm.
-        Click(window.FindControl<Button>("BtnToolCalibrate")!);
-        window.MouseDown(start, MouseButton.Left);
-        window.MouseMove(start + new Point(200, 0));
-        window.MouseUp(start + new Point(200, 0), MouseButton.Left);
+        DrawLine("BtnToolCalibrate");
         await WaitUntil(() => window.OwnedWindows.Count == 1, "calibration dialog");
         var dialog = window.OwnedWindows[0];
         dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text = "10";
         Click(dialog.GetLogicalDescendants().OfType<Button>().Single());
         await WaitUntil(() => window.FindControl<TextBlock>("CalibrationInfo")!.Text!.StartsWith("Scale"), "calibration");
-        Assert.Equal("Line: 10.0 mm", Assert.Single(window.FindControl<ListBox>("AnnotationList")!.ItemsSource!.Cast<string>()));
+        Assert.Equal("Line: 10.0 mm", Listed());
 
         // At 1:1 a hundred image pixels take a hundred screen pixels.
         Click(window.FindControl<Button>("BtnActual")!);
         Assert.Equal(100, InWindow(100, 0).X - InWindow(0, 0).X, 0.01);
 
         // A file that is no image: the title tells, and the image stays drawn.
-        await PickOneFile.Install(Path.Combine(Path.GetDirectoryName(path)!, "notes.txt"));
+        await PickOneFile.Install(notes);
         var open = window.GetLogicalDescendants().OfType<MenuItem>().Single(m => (string?)m.Header == "_Open...");
         open.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
         await WaitUntil(() => window.Title!.Contains("Error"), "failed open");
