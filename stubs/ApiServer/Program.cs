@@ -124,9 +124,10 @@ public static class Server
             var path = Path.Combine(dataDir, "uploads", id + Path.GetExtension(Path.GetFileName(name)));
             await using (var file = File.Create(path)) await ctx.Request.Body.CopyToAsync(file);
             var dicomId = headers["X-DICOM-PatientID"].ToString();
+            var numbersInName = Regex.Matches(name, @"\d+").Select(m => m.Value).ToHashSet();
             var patient = session.Clinic.Patients.FirstOrDefault(p => dicomId.Length > 0
                 ? p.PatientNumber == dicomId
-                : Regex.Matches(name, @"\d+").Any(m => m.Value == p.PatientNumber));
+                : numbersInName.Contains(p.PatientNumber));
             var document = new Document
             {
                 Id = id, Owner = session, Name = name, Size = new FileInfo(path).Length,
