@@ -66,7 +66,10 @@ public partial class BlockCalibrationWindow : Window
 
         try
         {
+            // The earlier preview is disposed once replaced, so its image memory is freed.
+            var earlier = PreviewImage.Source as Bitmap;
             PreviewImage.Source = new Bitmap(path);
+            earlier?.Dispose();
             PreviewImage.IsVisible = true;
             PlaceholderText.IsVisible = false;
 

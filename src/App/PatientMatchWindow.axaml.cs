@@ -13,6 +13,7 @@ public partial class PatientMatchWindow : Window
     private readonly string _documentId = "";
     private readonly string _fileName = "";
     private System.Threading.Timer? _debounceTimer;
+    private bool _linking;
 
     public event Action<bool>? Completed;
 
@@ -34,8 +35,9 @@ public partial class PatientMatchWindow : Window
         ResultsList.SelectionChanged += (_, _) =>
         {
             // Re-evaluated on every selection change, including when ItemsSource is replaced and
-            // the selection clears, so Link is enabled only while a patient is selected.
-            LinkButton.IsEnabled = ResultsList.SelectedItem != null;
+            // the selection clears, so Link is enabled only while a patient is selected and no
+            // link is being sent.
+            LinkButton.IsEnabled = ResultsList.SelectedItem != null && !_linking;
         };
     }
 
@@ -49,10 +51,11 @@ public partial class PatientMatchWindow : Window
         NoResultsText.IsVisible = false;
         LoadingText.IsVisible = false;
 
-        // Whitespace-only input trims to empty and shows the prompt without starting a timer, but
-        // a timer already pending from earlier text is not disposed here.
+        // Whitespace-only input trims to empty and shows the prompt without starting a timer; a
+        // timer already pending from earlier text is disposed, so no search follows.
         if (string.IsNullOrEmpty(query))
         {
+            _debounceTimer?.Dispose();
             PromptText.IsVisible = true;
             return;
         }
@@ -123,8 +126,10 @@ public partial class PatientMatchWindow : Window
 
     private async Task DoMatch(PatientSearchResult patient)
     {
-        // Disabled before the await so a second click or double-tap cannot send a second match for
+        // Marked before the await so a second click or double-tap cannot send a second match for
         // the same document.
+        if (_linking) return;
+        _linking = true;
         LinkButton.IsEnabled = false;
         LinkButton.Content = "Linking...";
 
@@ -143,6 +148,7 @@ public partial class PatientMatchWindow : Window
             Log.Error(ex, "Failed to match document");
             // On failure the window stays open and the button is restored so staff can retry or
             // skip.
+            _linking = false;
             LinkButton.IsEnabled = true;
             LinkButton.Content = "Link to Patient";
         }

@@ -588,7 +588,8 @@ namespace ClinicAgent.App {
         private void OnCanvasWheelChanged(object sender,
         global::Avalonia.Input.PointerWheelEventArgs e)
         {
-            if (_document == null) return;
+            // A purely horizontal scroll has no vertical delta and leaves the zoom as it is.
+            if (_document == null || e.Delta.Y == 0) return;
             var pos = e.GetPosition(XrayCanvas);
             // Only the sign of the wheel delta is used. One notch up multiplies the scale by 1.15;
             // one notch down divides by 1.15, so an up and then a down return to the same scale.
@@ -850,6 +851,9 @@ namespace ClinicAgent.App {
                     // here. Only bitmaps rendered here are disposed.
                     disposeBitmap = false;
                 }
+                // A rendered bitmap is disposed when this block ends, whether or not the write
+                // succeeds.
+                using var rendered = disposeBitmap ? exportBitmap : null;
                 using var image = global::SkiaSharp.SKImage.FromBitmap(exportBitmap);
                 // The format is chosen from the chosen file's extension. Only ".jpg" gives JPEG;
                 // any other extension, including ".jpeg", is written as PNG.
@@ -860,8 +864,6 @@ namespace ClinicAgent.App {
                 using var data = image.Encode(fmt, 95);
                 await using var stream = await file.OpenWriteAsync();
                 data.SaveTo(stream);
-                if (disposeBitmap)
-                    exportBitmap.Dispose();
             }
             catch (System.Exception ex)
             {
