@@ -76,8 +76,8 @@ public static class Server
                 .Select(p => new SharedUserInfo { Id = p.Id, Name = p.Name }).ToList(),
         };
 
-        app.MapGet("/api/agent/clinics", (string? email, string? password) =>
-            Account(email, password) is { } account
+        app.MapPost("/api/agent/clinics", (JsonObject body) =>
+            Account((string?)body["email"], (string?)body["password"]) is { } account
                 ? Results.Json(new ClinicsResponse
                 {
                     Clinics = seed.Clinics.Where(c => account.ClinicIds.Contains(c.Id))

@@ -26,7 +26,9 @@ internal static class DicomCodec
     public static DicomDataset Read(ReadOnlySpan<byte> data, DicomTransferSyntax syntax)
     {
         var position = 0;
-        return ReadDataset(data, ref position, data.Length, syntax, stopAtGroup: null);
+        var dataset = ReadDataset(data, ref position, data.Length, syntax, stopAtGroup: null);
+        dataset.InternalTransferSyntax = syntax;
+        return dataset;
     }
 
     /// <summary>Reads elements until end, an item delimiter, or (stopAtGroup) a tag of another group.</summary>

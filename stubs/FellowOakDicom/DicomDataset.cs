@@ -36,6 +36,9 @@ public class DicomDataset : IEnumerable<DicomTag>
 
     private readonly SortedDictionary<DicomTag, DicomElement> _elements = new();
 
+    /// <summary>The transfer syntax the data set was read in.</summary>
+    public DicomTransferSyntax InternalTransferSyntax { get; internal set; } = DicomTransferSyntax.ExplicitVRLittleEndian;
+
     internal IEnumerable<DicomElement> Elements => _elements.Values;
 
     internal void Set(DicomElement element) => _elements[element.Tag] = element;

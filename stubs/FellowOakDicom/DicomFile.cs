@@ -1,4 +1,6 @@
 // Stand-in for fo-dicom (not served here): DICOM Part 10 files.
+using SkiaSharp;
+
 namespace FellowOakDicom;
 
 public class DicomFile
@@ -48,6 +50,41 @@ public class DicomFile
         var meta = DicomCodec.ReadDataset(data, ref position, data.Length,
             DicomTransferSyntax.ExplicitVRLittleEndian, stopAtGroup: 0x0002);
         var dataset = DicomCodec.ReadDataset(data, ref position, data.Length, SyntaxOf(meta), null);
+        dataset.InternalTransferSyntax = SyntaxOf(meta);
+        return new DicomFile(meta, dataset);
+    }
+
+    /// <summary>
+    /// A copy in the given native syntax. Of the compressed syntaxes only JPEG Baseline has a
+    /// decoder here (SkiaSharp's), for one frame: 8-bit grey, or colour as interleaved RGB.
+    /// </summary>
+    public DicomFile Clone(DicomTransferSyntax syntax)
+    {
+        static DicomDataset Copy(DicomDataset source)
+        {
+            var copy = new DicomDataset();
+            foreach (var element in source.Elements) copy.Set(element);
+            return copy;
+        }
+        var meta = Copy(FileMetaInfo).Add(DicomTag.TransferSyntaxUID, syntax.UID.UID);
+        var dataset = Copy(Dataset);
+        dataset.InternalTransferSyntax = syntax;
+
+        if (Dataset.Find(DicomTag.PixelData)?.Fragments is { } fragments)
+        {
+            if (Dataset.InternalTransferSyntax.UID.UID != "1.2.840.10008.1.2.4.50")
+                throw new NotSupportedException($"No codec for transfer syntax {Dataset.InternalTransferSyntax}");
+            var color = Dataset.GetSingleValueOrDefault(DicomTag.SamplesPerPixel, 1) > 1;
+            var info = new SKImageInfo(Dataset.GetSingleValue<int>(DicomTag.Columns), Dataset.GetSingleValue<int>(DicomTag.Rows),
+                color ? SKColorType.Rgba8888 : SKColorType.Gray8);
+            // The first item is the basic offset table; the frame's fragments follow it.
+            using var bitmap = SKBitmap.Decode(fragments.Skip(1).SelectMany(f => f).ToArray(), info)
+                ?? throw new DicomDataException("The JPEG pixel data could not be decoded");
+            var pixels = bitmap.GetPixelSpan().ToArray();
+            if (color) pixels = pixels.Where((_, i) => i % 4 != 3).ToArray();
+            dataset.Set(new DicomElement(DicomTag.PixelData, "OB", pixels));
+            if (color) dataset.Add(DicomTag.PhotometricInterpretation, "RGB");
+        }
         return new DicomFile(meta, dataset);
     }
 

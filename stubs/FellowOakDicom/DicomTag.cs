@@ -54,6 +54,8 @@ public sealed class DicomTag : IEquatable<DicomTag>, IComparable<DicomTag>
     public static readonly DicomTag PixelRepresentation = new(0x0028, 0x0103, "US");
     public static readonly DicomTag WindowCenter = new(0x0028, 0x1050, "DS");
     public static readonly DicomTag WindowWidth = new(0x0028, 0x1051, "DS");
+    public static readonly DicomTag RescaleIntercept = new(0x0028, 0x1052, "DS");
+    public static readonly DicomTag RescaleSlope = new(0x0028, 0x1053, "DS");
     public static readonly DicomTag RequestedProcedureDescription = new(0x0032, 0x1060, "LO");
     public static readonly DicomTag ScheduledStationAETitle = new(0x0040, 0x0001, "AE");
     public static readonly DicomTag ScheduledProcedureStepStartDate = new(0x0040, 0x0002, "DA");

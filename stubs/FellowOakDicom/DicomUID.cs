@@ -43,6 +43,9 @@ namespace FellowOakDicom
         /// <summary>Whether pixel data is stored uncompressed (native) in this syntax.</summary>
         internal bool IsNative => this == ImplicitVRLittleEndian || this == ExplicitVRLittleEndian || this == ExplicitVRBigEndian;
 
+        /// <summary>Whether pixel data is stored compressed, as fragments, in this syntax.</summary>
+        public bool IsEncapsulated => !IsNative;
+
         /// <summary>A known syntax, or (compressed syntaxes) one read as Explicit VR Little Endian.</summary>
         internal static DicomTransferSyntax Parse(string uid) =>
             new[] { ImplicitVRLittleEndian, ExplicitVRLittleEndian, ExplicitVRBigEndian }

@@ -80,6 +80,7 @@ namespace NTwain
         /// <summary>TWAIN state: 1 before the session opens, 3 once open.</summary>
         public int State { get; private set; } = 1;
         public DataSource? DefaultSource => null;
+        public DataSource? CurrentSource => null;
 
         public event EventHandler<TransferReadyEventArgs>? TransferReady;
         public event EventHandler<DataTransferredEventArgs>? DataTransferred;

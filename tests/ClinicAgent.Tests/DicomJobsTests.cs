@@ -33,7 +33,7 @@ public class DicomJobsTests
         return file;
     }
 
-    private static async Task<(DicomServerManager Manager, RvgProfile Profile)> StartServers()
+    private static async Task<(DicomServerManager Manager, RvgProfile Profile, AppConfig Config)> StartServers()
     {
         var config = await LoggedInConfig();
         var profile = new RvgProfile
@@ -45,13 +45,13 @@ public class DicomJobsTests
         DicomServerManager.Initialize();
         var manager = new DicomServerManager(config, new LansaZaApiClient(config), new UploadedHashStore());
         manager.Start();
-        return (manager, profile);
+        return (manager, profile, config);
     }
 
     [Fact]
     public async Task Received_images_are_saved_uploaded_with_their_patient_id_and_deduplicated()
     {
-        var (manager, profile) = await StartServers();
+        var (manager, profile, config) = await StartServers();
         using var _ = manager;
         var uploads = new List<(string File, bool Matched)>();
         var unmatched = new List<string>();
@@ -71,13 +71,24 @@ public class DicomJobsTests
         Assert.Equal([Path.GetFileName(unknown)], unmatched);
         var saved = Path.Combine(AppConfig.DataFolder, "dicom-recv", Path.GetFileName(known));
         Assert.Contains("[1002]", Dcmtk("dcmdump", saved));
+
+        // An image whose upload failed is taken again when the device retries it.
+        var token = config.AuthToken;
+        config.AuthToken = "expired";
+        var retried = MakeDicom(folder, $"1.2.826.0.1.3680043.9.{Random.Shared.Next()}", "1003");
+        var refused = Assert.ThrowsAny<Exception>(() => Dcmtk("storescu", "-v", "127.0.0.1", profile.DicomPort.ToString(), retried));
+        Assert.Contains("0x110", refused.Message);
+        config.AuthToken = token;
+        Dcmtk("storescu", "127.0.0.1", profile.DicomPort.ToString(), retried);
+        await WaitUntil(() => uploads.Count == 3, "the retried upload");
+        Assert.Equal((Path.GetFileName(retried), true), uploads[2]);
     }
 
     [Fact]
     public async Task Worklist_answers_one_data_set_per_worklist_patient()
     {
-        var (manager, profile) = await StartServers();
-        using var _ = manager;
+        var (manager, profile, _) = await StartServers();
+        using var __ = manager;
 
         var output = Dcmtk("findscu", "-v", "-W", "-k", "PatientName", "-k", "PatientID",
             "-k", "ScheduledProcedureStepSequence[0].Modality", "-k", "ScheduledProcedureStepSequence[0].ScheduledStationAETitle",

@@ -52,6 +52,17 @@ public class UploadJobsTests
         Assert.Equal(("scan.png", false), uploads[1]);
         Assert.Equal(["scan.png"], unmatched);
         Assert.Equal(2, uploads.Count);
+
+        // A file whose upload failed is taken again when it arrives again.
+        var token = config.AuthToken;
+        config.AuthToken = "expired";
+        var failing = WritePng(folder + "-other", "p1002_pano.png", 12, 12, new SKColor(3, 4, (byte)Random.Shared.Next(256)));
+        Drop(failing, "p1002_pano.png");
+        await Task.Delay(1000);
+        config.AuthToken = token;
+        Drop(failing, "p1002_again.png");
+        await WaitUntil(() => uploads.Count == 3, "the upload after a failure");
+        Assert.Equal(("p1002_again.png", true), uploads[2]);
     }
 
     [Fact]

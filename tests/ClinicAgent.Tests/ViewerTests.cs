@@ -131,8 +131,38 @@ public class ViewerTests
         }
         Dcmtk("img2dcm", "-q", jpeg, Path.Combine(folder, "grey-jpeg.dcm"));
         Dcmtk("dcmdjpeg", "-q", Path.Combine(folder, "grey-jpeg.dcm"), Path.Combine(folder, "grey.dcm"));
-        using var grey = XrayImageDocument.LoadFromFile(Path.Combine(folder, "grey.dcm"));
-        Assert.Equal((32, 16), (grey.PixelWidth, grey.PixelHeight));
-        Assert.InRange(grey.OriginalBitmap.GetPixel(5, 5).Red, 126, 130);
+        // The JPEG one is decompressed, not read as raw pixels.
+        foreach (var name in new[] { "grey.dcm", "grey-jpeg.dcm" })
+        {
+            using var grey = XrayImageDocument.LoadFromFile(Path.Combine(folder, name));
+            Assert.Equal((32, 16), (grey.PixelWidth, grey.PixelHeight));
+            Assert.InRange(grey.OriginalBitmap.GetPixel(5, 5).Red, 126, 130);
+        }
+
+        // Signed, 12 bits stored with the sign extended into the upper bits, and a window given in
+        // rescaled units (stored + 1000): stored -24, 488 and 1000 are the window's low end, middle
+        // and high end.
+        var ct = Enumerable.Range(0, 8).SelectMany(_ => new short[] { -24, 488, 1000 }.SelectMany(BitConverter.GetBytes)).ToArray();
+        File.WriteAllBytes(Path.Combine(folder, "ct.raw"), ct);
+        File.WriteAllText(Path.Combine(folder, "ct.dump"), $$"""
+            (0008,0016) UI =CTImageStorage
+            (0008,0018) UI [1.2.826.0.1.3680043.9.2]
+            (0028,0002) US 1
+            (0028,0004) CS [MONOCHROME2]
+            (0028,0010) US 8
+            (0028,0011) US 3
+            (0028,0100) US 16
+            (0028,0101) US 12
+            (0028,0102) US 11
+            (0028,0103) US 1
+            (0028,1050) DS [1488]
+            (0028,1051) DS [1024]
+            (0028,1052) DS [1000]
+            (0028,1053) DS [1]
+            (7fe0,0010) OW ={{Path.Combine(folder, "ct.raw")}}
+            """);
+        Dcmtk("dump2dcm", "-q", "+te", Path.Combine(folder, "ct.dump"), Path.Combine(folder, "ct.dcm"));
+        using var slice = XrayImageDocument.LoadFromFile(Path.Combine(folder, "ct.dcm"));
+        Assert.Equal([0, 127, 255], Enumerable.Range(0, 3).Select(x => (int)slice.OriginalBitmap.GetPixel(x, 4).Red));
     }
 }

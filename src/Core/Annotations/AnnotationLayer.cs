@@ -76,7 +76,7 @@ public class AnnotationLayer
 
         // Draw the windowed image
         using var paint = new SKPaint();
-        var filter = adjustments.BuildColorFilter();
+        using var filter = adjustments.BuildColorFilter();
         // With no colour filter the image is copied without windowing changes.
         if (filter != null) paint.ColorFilter = filter;
         canvas.DrawBitmap(original, 0, 0, paint);

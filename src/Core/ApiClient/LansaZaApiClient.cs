@@ -32,8 +32,10 @@ public class LansaZaApiClient : IDisposable
     public async Task<List<ClinicInfo>> GetClinicsAsync(string email, string password)
     {
         var hashedPassword = HashPassword(password);
-        var url = BuildUrl($"api/agent/clinics?email={Uri.EscapeDataString(email)}&password={Uri.EscapeDataString(hashedPassword)}");
-        var response = await _http.GetAsync(url);
+        // Sent in the body, as LoginAsync does, so the credentials stay out of URLs and logs.
+        var body = new { email, password = hashedPassword };
+        var content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+        var response = await _http.PostAsync(BuildUrl("api/agent/clinics"), content);
         var json = await response.Content.ReadAsStringAsync();
 
         if (!response.IsSuccessStatusCode)

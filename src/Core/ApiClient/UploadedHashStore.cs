@@ -48,4 +48,22 @@ public class UploadedHashStore
             _gate.Release();
         }
     }
+
+    /// <summary>
+    /// Forgets a hash that CheckAndMarkAsync remembered, when that upload failed, so the same
+    /// content is taken again.
+    /// </summary>
+    public async Task ForgetAsync(string hash)
+    {
+        await _gate.WaitAsync();
+        try
+        {
+            if (_hashes?.Remove(hash) == true)
+                await File.WriteAllTextAsync(_path, JsonSerializer.Serialize(_hashes));
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
 }

@@ -67,12 +67,13 @@ public class CStoreServiceProvider : DicomService, IDicomServiceProvider, IDicom
             return new DicomCStoreResponse(request, DicomStatus.ProcessingFailure);
         }
 
+        string? dupOf = null;
         try
         {
             await request.File.SaveAsync(tempFile);
 
             // Hash dedupe: skip if this exact file was uploaded recently
-            var dupOf = await ctx.HashStore.CheckAndMarkAsync(tempFile);
+            dupOf = await ctx.HashStore.CheckAndMarkAsync(tempFile);
             if (dupOf == null)
             {
                 Log.Information("DICOM C-STORE skipping duplicate: {SopUid}", request.SOPInstanceUID.UID);
@@ -103,6 +104,8 @@ public class CStoreServiceProvider : DicomService, IDicomServiceProvider, IDicom
         catch (Exception ex)
         {
             Log.Error(ex, "Failed to process DICOM C-STORE for {SopUid}", request.SOPInstanceUID.UID);
+            // Not uploaded, so the device's retry of the same image is taken, not skipped.
+            if (dupOf != null) await ctx.HashStore.ForgetAsync(dupOf);
             return new DicomCStoreResponse(request, DicomStatus.ProcessingFailure);
         }
     }

@@ -148,6 +148,7 @@ public class RvgFolderWatcher : IDisposable
             _processingFiles.Add(filePath);
         }
 
+        string? dupOf = null;
         try
         {
             // Wait for file to be fully written (RVG may still be writing)
@@ -156,7 +157,7 @@ public class RvgFolderWatcher : IDisposable
             if (!File.Exists(filePath)) return;
 
             // Hash dedupe: skip if this exact file was uploaded recently
-            var dupOf = await _hashStore.CheckAndMarkAsync(filePath);
+            dupOf = await _hashStore.CheckAndMarkAsync(filePath);
             if (dupOf == null)
             {
                 Log.Information("Skipping duplicate file: {File} (hash already uploaded)",
@@ -181,6 +182,8 @@ public class RvgFolderWatcher : IDisposable
         catch (Exception ex)
         {
             Log.Error(ex, "Failed to upload {File}", filePath);
+            // Not uploaded after all, so the same file arriving again is not skipped as a duplicate.
+            if (dupOf != null) await _hashStore.ForgetAsync(dupOf);
         }
         finally
         {

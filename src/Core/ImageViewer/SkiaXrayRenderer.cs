@@ -39,8 +39,8 @@ public static class SkiaXrayRenderer
             IsAntialias = true
         };
 
-        // A new filter is built each frame and assigned to the paint.
-        var colorFilter = adjustments.BuildColorFilter();
+        // A new filter is built each frame, assigned to the paint, and disposed with the frame.
+        using var colorFilter = adjustments.BuildColorFilter();
         if (colorFilter != null)
             paint.ColorFilter = colorFilter;
 

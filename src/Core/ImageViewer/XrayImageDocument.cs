@@ -82,6 +82,9 @@ public class XrayImageDocument : IDisposable
     {
         using var stream = new MemoryStream(data);
         var dicomFile = DicomFile.Open(stream);
+        // Compressed pixel data is decompressed first, so the decoders below read raw pixels.
+        if (dicomFile.Dataset.InternalTransferSyntax.IsEncapsulated)
+            dicomFile = dicomFile.Clone(DicomTransferSyntax.ExplicitVRLittleEndian);
         var dataset = dicomFile.Dataset;
 
         int width = dataset.GetSingleValue<int>(DicomTag.Columns);
@@ -110,7 +113,8 @@ public class XrayImageDocument : IDisposable
 
         if (samplesPerPixel >= 3)
         {
-            // Assumes interleaved samples; with 16-bit samples only the low byte of each is kept.
+            // Assumes interleaved samples; with 16-bit samples the high (little-endian second) byte
+            // of each is kept.
             DecodeRgbPixels(bitmap, rawPixels, width, height, bitsAllocated / 8);
         }
         else if (bitsAllocated <= 8)
@@ -159,16 +163,21 @@ public class XrayImageDocument : IDisposable
         if (dataset.TryGetSingleValue(DicomTag.WindowCenter, out double wc) &&
             dataset.TryGetSingleValue(DicomTag.WindowWidth, out double ww) && ww > 0)
         {
-            center = wc;
-            wndWidth = dataset.GetSingleValue<double>(DicomTag.WindowWidth);
+            // The stored window is in rescaled units (slope * stored value + intercept), so it is
+            // taken back to stored values, which the loop below windows.
+            double slope = dataset.GetSingleValueOrDefault(DicomTag.RescaleSlope, 1.0);
+            double intercept = dataset.GetSingleValueOrDefault(DicomTag.RescaleIntercept, 0.0);
+            center = (wc - intercept) / slope;
+            wndWidth = dataset.GetSingleValue<double>(DicomTag.WindowWidth) / slope;
         }
         else
         {
             int minVal = int.MaxValue, maxVal = int.MinValue;
             for (int i = 0; i < totalPixels && i * 2 + 1 < pixels.Length; i++)
             {
-                // Reads are little-endian, and bits above bitsStored are not masked off.
-                int val = BitConverter.ToUInt16(pixels, i * 2);
+                // Reads are little-endian; bits above bitsStored (sign extension or overlays) are
+                // masked off before the sign is applied.
+                int val = BitConverter.ToUInt16(pixels, i * 2) & bitsStoredMask;
                 if (signed && val > bitsStoredMask / 2) val -= (bitsStoredMask + 1);
                 if (val < minVal) minVal = val;
                 if (val > maxVal) maxVal = val;
@@ -186,7 +195,7 @@ public class XrayImageDocument : IDisposable
         var bgraPixels = new byte[totalPixels * 4];
         for (int i = 0; i < totalPixels && i * 2 + 1 < pixels.Length; i++)
         {
-            int val = BitConverter.ToUInt16(pixels, i * 2);
+            int val = BitConverter.ToUInt16(pixels, i * 2) & bitsStoredMask;
             if (signed && val > bitsStoredMask / 2) val -= (bitsStoredMask + 1);
 
             double normalized = (val - lowWindow) / highWindow;
@@ -212,7 +221,8 @@ public class XrayImageDocument : IDisposable
 
         for (int i = 0; i < totalPixels; i++)
         {
-            int srcIdx = i * 3 * bytesPerSample;
+            // The last byte of each sample is its most significant.
+            int srcIdx = i * 3 * bytesPerSample + bytesPerSample - 1;
             if (srcIdx + 2 * bytesPerSample >= pixels.Length) break;
 
             int dstIdx = i * 4;

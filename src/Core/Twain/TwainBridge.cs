@@ -23,8 +23,8 @@ public class TwainBridge : IDisposable
     /// </summary>
     private TwainSession? _session;
     /// <summary>
-    /// Replaced on every CaptureAsync call, so a late event from an earlier capture completes
-    /// whichever capture is current.
+    /// Replaced by each CaptureAsync call; a call while the current capture is still waiting is
+    /// refused, so no awaiting caller is left behind.
     /// </summary>
     private TaskCompletionSource<CaptureResult>? _captureTask;
     private readonly string _tempDir;
@@ -128,6 +128,13 @@ public class TwainBridge : IDisposable
                     }
                     finally
                     {
+                        // A failed setup leaves no session and closes the form, which ends the
+                        // message loop and so this thread.
+                        if (startError != null)
+                        {
+                            _session = null;
+                            _staForm.Close();
+                        }
                         // Released on every path, including the exceptions above, so OpenSession
                         // can never wait forever on a failed setup.
                         ready.Set();
@@ -156,8 +163,8 @@ public class TwainBridge : IDisposable
         if (startError != null)
         {
             Log.Error(startError, "Failed to initialize TWAIN");
-            // On failure _session stays null, so OpenSession can be called again, though a new STA
-            // thread is started each time.
+            // On failure _session stays null and the STA thread has ended, so OpenSession can be
+            // called again.
             throw startError;
         }
     }
@@ -189,6 +196,8 @@ public class TwainBridge : IDisposable
     {
         if (_session == null || _staForm == null)
             throw new InvalidOperationException("TWAIN session not open. Call OpenSession first.");
+        if (_captureTask is { Task.IsCompleted: false })
+            throw new InvalidOperationException("A capture is already in progress.");
 
         // Created before the Invoke so that events raised during Enable already find it.
         _captureTask = new TaskCompletionSource<CaptureResult>();
@@ -280,9 +289,9 @@ public class TwainBridge : IDisposable
             if (e.NativeData != IntPtr.Zero)
             {
                 // save to temp file — write the native buffer directly
-                var timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-                // Named down to the second, so two captures within the same second target the same
-                // path and File.Create overwrites the first.
+                var timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss_fff");
+                // Named down to the millisecond, so two images within the same second get files of
+                // their own.
                 var filename = $"capture_{timestamp}.bmp";
                 var filepath = Path.Combine(_tempDir, filename);
 
@@ -292,8 +301,9 @@ public class TwainBridge : IDisposable
                 {
                     if (stream != null)
                     {
-                        using var file = File.Create(filepath);
-                        stream.CopyTo(file);
+                        // Closed before the subscribers run, so they can read the whole file.
+                        using (var file = File.Create(filepath))
+                            stream.CopyTo(file);
                         Log.Information("TWAIN capture saved: {File}", filepath);
 
                         var result = new CaptureResult
@@ -346,12 +356,16 @@ public class TwainBridge : IDisposable
     /// </summary>
     private void OnSourceDisabled(object? sender, EventArgs e)
     {
+        // The source is closed after every transfer or cancel, so the next capture can open it.
+        _session?.CurrentSource?.Close();
         // Source closed without transfer = user cancelled
         _captureTask?.TrySetResult(new CaptureResult { Success = false, Error = "Cancelled by user" });
     }
 
     public void Dispose()
     {
+        // A capture still waiting ends as cancelled instead of waiting forever.
+        _captureTask?.TrySetResult(new CaptureResult { Success = false, Error = "Cancelled by user" });
         try
         {
             if (_staForm != null && !_staForm.IsDisposed)
