@@ -49,8 +49,9 @@ public class DicomFile
         var position = 132;
         var meta = DicomCodec.ReadDataset(data, ref position, data.Length,
             DicomTransferSyntax.ExplicitVRLittleEndian, stopAtGroup: 0x0002);
-        var dataset = DicomCodec.ReadDataset(data, ref position, data.Length, SyntaxOf(meta), null);
-        dataset.InternalTransferSyntax = SyntaxOf(meta);
+        var syntax = SyntaxOf(meta);
+        var dataset = DicomCodec.ReadDataset(data, ref position, data.Length, syntax, null);
+        dataset.InternalTransferSyntax = syntax;
         return new DicomFile(meta, dataset);
     }
 

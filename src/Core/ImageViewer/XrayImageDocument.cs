@@ -168,7 +168,7 @@ public class XrayImageDocument : IDisposable
             double slope = dataset.GetSingleValueOrDefault(DicomTag.RescaleSlope, 1.0);
             double intercept = dataset.GetSingleValueOrDefault(DicomTag.RescaleIntercept, 0.0);
             center = (wc - intercept) / slope;
-            wndWidth = dataset.GetSingleValue<double>(DicomTag.WindowWidth) / slope;
+            wndWidth = ww / slope;
         }
         else
         {
