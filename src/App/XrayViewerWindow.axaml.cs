@@ -110,6 +110,7 @@ namespace ClinicAgent.App {
                 (float)XrayCanvas.Bounds.Height,
                 _document.PixelWidth,
                 _document.PixelHeight);
+                UpdateZoomLabel();
                 Title = $"ZALVOZO Doctor - X-Ray Viewer — {System.IO.Path.GetFileName(filePath)}";
                 UpdateImageInfo();
                 XrayCanvas.Redraw();

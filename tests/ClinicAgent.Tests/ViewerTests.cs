@@ -89,6 +89,12 @@ public class ViewerTests
         open.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
         await WaitUntil(() => window.Title!.Contains("Error"), "failed open");
         Assert.Equal(SKColors.Red, PixelAt(window.CaptureRenderedFrame()!, InWindow(200, 150)));
+
+        // The same pick, now an image, opens fitted, and the zoom label leaves 1:1's value.
+        File.Copy(path, notes, overwrite: true);
+        open.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        await WaitUntil(() => window.Title!.EndsWith("notes.txt"), "second open");
+        Assert.Equal("100%", window.FindControl<TextBlock>("ZoomLabel")!.Text);
     }
 
     [Fact]
