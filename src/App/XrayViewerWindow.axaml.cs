@@ -1,23 +1,3 @@
-#pragma warning disable CS1591
-#pragma warning disable CS0105
-#pragma warning disable CS0108
-#pragma warning disable CS0114
-#pragma warning disable CS0162
-#pragma warning disable CS0219
-#pragma warning disable CS0414
-#pragma warning disable CS1573
-#pragma warning disable CS8018
-#pragma warning disable CS8019
-#pragma warning disable CS8600
-#pragma warning disable CS8601
-#pragma warning disable CS8602
-#pragma warning disable CS8603
-#pragma warning disable CS8618
-#pragma warning disable CS8619
-#pragma warning disable CS8620
-#pragma warning disable CS8631
-#pragma warning disable CS8765
-#pragma warning disable CS9113
 #nullable disable
 using System;
 using System.Linq;
