@@ -1,35 +1,46 @@
 #nullable disable
 using System;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using ClinicAgent.Core.Annotations;
+using ClinicAgent.Core.ApiClient;
+using ClinicAgent.Core.ImageViewer;
+using ClinicAgent.Models;
+using SkiaSharp;
 namespace ClinicAgent.App {
     /// <summary>
     /// Standalone window for viewing and annotating JPG/PNG X-ray images.
     /// Uses SkiaSharp-based rendering with full annotation support.
     /// </summary>
-    public partial class XrayViewerWindow : global::Avalonia.Controls.Window
+    public partial class XrayViewerWindow : Window
     {
-        private readonly global::ClinicAgent.Core.ApiClient.LansaZaApiClient _apiClient;
-        private readonly global::ClinicAgent.Models.AppConfig _config;
-        private global::ClinicAgent.Core.ImageViewer.XrayImageDocument _document;
-        private global::ClinicAgent.Core.Annotations.CalibrationData _calibration = new
-        global::ClinicAgent.Core.Annotations.CalibrationData();
+        private readonly LansaZaApiClient _apiClient;
+        private readonly AppConfig _config;
+        private XrayImageDocument _document;
+        private CalibrationData _calibration = new
+        CalibrationData();
         private AnnotationTool _currentTool = AnnotationTool.Select;
-        private global::ClinicAgent.Core.Annotations.AnnotationBase _activeAnnotation;
-        private global::SkiaSharp.SKPoint? _dragStart;
+        private AnnotationBase _activeAnnotation;
+        private SKPoint? _dragStart;
         private bool _isPanning;
-        private global::SkiaSharp.SKPoint _panStartOffset;
-        private System.Collections.Generic.List<global::SkiaSharp.SKPoint> _anglePoints = new
-        System.Collections.Generic.List<global::SkiaSharp.SKPoint>();
-        private global::Avalonia.Controls.Button[] _toolButtons = System.Array.Empty<global::Avalonia.Controls.Button>();
+        private SKPoint _panStartOffset;
+        private List<SKPoint> _anglePoints = new
+        List<SKPoint>();
+        private Button[] _toolButtons = Array.Empty<Button>();
         public XrayViewerWindow()
         {
             InitializeComponent();
         }
         /// <summary>Open a file path directly.</summary>
-        public XrayViewerWindow(string filePath, global::ClinicAgent.Models.AppConfig config = null,
-        global::ClinicAgent.Core.ApiClient.LansaZaApiClient apiClient = null, float mmPerPixel = 0)
+        public XrayViewerWindow(string filePath, AppConfig config = null,
+        LansaZaApiClient apiClient = null, float mmPerPixel = 0)
         : this()
         {
             _config = config;
@@ -41,9 +52,9 @@ namespace ClinicAgent.App {
             LoadImage(filePath);
         }
         /// <summary>Open from byte array.</summary>
-        public XrayViewerWindow(byte[] imageData, string mimeType, global::ClinicAgent.Models.AppConfig config =
+        public XrayViewerWindow(byte[] imageData, string mimeType, AppConfig config =
         null,
-        global::ClinicAgent.Core.ApiClient.LansaZaApiClient apiClient = null, float mmPerPixel = 0)
+        LansaZaApiClient apiClient = null, float mmPerPixel = 0)
         : this()
         {
             _config = config;
@@ -57,11 +68,11 @@ namespace ClinicAgent.App {
             _calibration.MmPerPixel = mmPerPixel;
             // F4 shows four decimals; for example, 0.05 mm/px is shown as 0.0500.
             StatusCalibration.Text = $"Calibrated: {mmPerPixel:F4} mm/px (sensor default)";
-            StatusCalibration.Foreground = new global::Avalonia.Media.SolidColorBrush(
-            global::Avalonia.Media.Color.Parse("#10B981"));
+            StatusCalibration.Foreground = new SolidColorBrush(
+            Color.Parse("#10B981"));
             CalibrationInfo.Text = $"Sensor default: {mmPerPixel:F4} mm/px\nUse Calibrate tool to override.";
         }
-        protected override void OnLoaded(global::Avalonia.Interactivity.RoutedEventArgs e)
+        protected override void OnLoaded(RoutedEventArgs e)
         {
             base.OnLoaded(e);
             // The order of this array must match the indices in the switch in UpdateToolHighlight:
@@ -79,7 +90,7 @@ namespace ClinicAgent.App {
             try
             {
                 var document =
-                global::ClinicAgent.Core.ImageViewer.XrayImageDocument.LoadFromFile(filePath);
+                XrayImageDocument.LoadFromFile(filePath);
                 // The previous document is disposed only once the new one has loaded, so its bitmap
                 // is freed and a failed open leaves the current image showing.
                 _document?.Dispose();
@@ -91,11 +102,11 @@ namespace ClinicAgent.App {
                 _document.PixelWidth,
                 _document.PixelHeight);
                 UpdateZoomLabel();
-                Title = $"ZALVOZO Doctor - X-Ray Viewer — {System.IO.Path.GetFileName(filePath)}";
+                Title = $"ZALVOZO Doctor - X-Ray Viewer — {Path.GetFileName(filePath)}";
                 UpdateImageInfo();
                 XrayCanvas.Redraw();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Title = $"ZALVOZO Doctor - X-Ray Viewer — Error: {ex.Message}";
             }
@@ -105,7 +116,7 @@ namespace ClinicAgent.App {
             try
             {
                 var document =
-                global::ClinicAgent.Core.ImageViewer.XrayImageDocument.LoadFromBytes(data,
+                XrayImageDocument.LoadFromBytes(data,
                 mimeType);
                 _document?.Dispose();
                 _document = document;
@@ -113,7 +124,7 @@ namespace ClinicAgent.App {
                 UpdateImageInfo();
                 XrayCanvas.Redraw();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Title = $"ZALVOZO Doctor - X-Ray Viewer — Error: {ex.Message}";
             }
@@ -123,12 +134,12 @@ namespace ClinicAgent.App {
             if (_document == null) return;
             ImageInfoText.Text = $"Size: {_document.PixelWidth} x {_document.PixelHeight}\n" +
             $"Type: {_document.MimeType}\n" +
-            $"Source: {System.IO.Path.GetFileName(_document.SourcePath ?? "bytes")}";
+            $"Source: {Path.GetFileName(_document.SourcePath ?? "bytes")}";
             StatusImageInfo.Text = $"{_document.PixelWidth}x{_document.PixelHeight}";
         }
         #endregion
         #region Adjustments
-        private void OnFitToScreen(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private void OnFitToScreen(object sender, RoutedEventArgs e)
         {
             if (_document == null) return;
             XrayCanvas.Transform.FitToCanvas(
@@ -139,7 +150,7 @@ namespace ClinicAgent.App {
             UpdateZoomLabel();
             XrayCanvas.Redraw();
         }
-        private void OnActualSize(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private void OnActualSize(object sender, RoutedEventArgs e)
         {
             if (_document == null) return;
             // Scale multiplies the fit scale, so 1:1 is its inverse: the length one image pixel
@@ -154,7 +165,7 @@ namespace ClinicAgent.App {
             XrayCanvas.Redraw();
         }
         private void OnBrightnessChanged(object sender,
-        global::Avalonia.Controls.Primitives.RangeBaseValueChangedEventArgs e)
+        RangeBaseValueChangedEventArgs e)
         {
             // Brightness slider runs -100..100 and maps linearly onto -0.15..0.15; for example, a
             // slider value of 50 gives 0.075 and 0 gives no change.
@@ -162,7 +173,7 @@ namespace ClinicAgent.App {
             XrayCanvas.Redraw();
         }
         private void OnContrastChanged(object sender,
-        global::Avalonia.Controls.Primitives.RangeBaseValueChangedEventArgs e)
+        RangeBaseValueChangedEventArgs e)
         {
             // Contrast slider runs -100..100 and maps onto -0.25..0.25; for example, -40 gives
             // -0.1.
@@ -170,52 +181,52 @@ namespace ClinicAgent.App {
             XrayCanvas.Redraw();
         }
         private void OnGammaChanged(object sender,
-        global::Avalonia.Controls.Primitives.RangeBaseValueChangedEventArgs e)
+        RangeBaseValueChangedEventArgs e)
         {
             // Gamma slider runs 30..300 and is divided by 100, so 100 gives 1.0 and 250 gives 2.5.
             // The clamp to 0.3..3.0 keeps the value inside the slider's own range if it is ever
             // set outside it.
             XrayCanvas.Adjustments.Gamma =
-            System.Math.Clamp((float)e.NewValue / 100.0f, 0.3f, 3.0f);
+            Math.Clamp((float)e.NewValue / 100.0f, 0.3f, 3.0f);
             XrayCanvas.Redraw();
         }
-        private void OnToggleInvert(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private void OnToggleInvert(object sender, RoutedEventArgs e)
         {
             XrayCanvas.Adjustments.Invert = !XrayCanvas.Adjustments.Invert;
             BtnInvert.Background = XrayCanvas.Adjustments.Invert
-            ? new global::Avalonia.Media.SolidColorBrush(
-            global::Avalonia.Media.Color.Parse("#6366F1"))
-            : new global::Avalonia.Media.SolidColorBrush(
-            global::Avalonia.Media.Color.Parse("#3D3D5C"));
+            ? new SolidColorBrush(
+            Color.Parse("#6366F1"))
+            : new SolidColorBrush(
+            Color.Parse("#3D3D5C"));
             XrayCanvas.Redraw();
         }
         private void OnResetAdjustments(object sender,
-        global::Avalonia.Interactivity.RoutedEventArgs e)
+        RoutedEventArgs e)
         {
             XrayCanvas.Adjustments.Reset();
             SliderBrightness.Value = 0;
             SliderContrast.Value = 0;
             SliderGamma.Value = 100;
-            BtnInvert.Background = new global::Avalonia.Media.SolidColorBrush(
-            global::Avalonia.Media.Color.Parse("#3D3D5C"));
+            BtnInvert.Background = new SolidColorBrush(
+            Color.Parse("#3D3D5C"));
             XrayCanvas.Redraw();
         }
-        private void OnRotateCW(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private void OnRotateCW(object sender, RoutedEventArgs e)
         {
             XrayCanvas.Transform.RotateCW();
             XrayCanvas.Redraw();
         }
-        private void OnRotateCCW(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private void OnRotateCCW(object sender, RoutedEventArgs e)
         {
             XrayCanvas.Transform.RotateCCW();
             XrayCanvas.Redraw();
         }
-        private void OnFlipH(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private void OnFlipH(object sender, RoutedEventArgs e)
         {
             XrayCanvas.Transform.ToggleFlipH();
             XrayCanvas.Redraw();
         }
-        private void OnFlipV(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private void OnFlipV(object sender, RoutedEventArgs e)
         {
             XrayCanvas.Transform.ToggleFlipV();
             XrayCanvas.Redraw();
@@ -241,10 +252,10 @@ namespace ClinicAgent.App {
             // indexing into nothing.
             if (_toolButtons.Length == 0)
                 return;
-            var active = new global::Avalonia.Media.SolidColorBrush(
-            global::Avalonia.Media.Color.Parse("#6366F1"));
-            var inactive = new global::Avalonia.Media.SolidColorBrush(
-            global::Avalonia.Media.Color.Parse("#3D3D5C"));
+            var active = new SolidColorBrush(
+            Color.Parse("#6366F1"));
+            var inactive = new SolidColorBrush(
+            Color.Parse("#3D3D5C"));
             foreach (var btn in _toolButtons)
                 btn.Background = inactive;
             var member = _currentTool switch
@@ -262,34 +273,34 @@ namespace ClinicAgent.App {
             if (member >= 0 && member < _toolButtons.Length)
                 _toolButtons[member].Background = active;
         }
-        private void OnToolSelect(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private void OnToolSelect(object sender, RoutedEventArgs e)
         => SetTool(AnnotationTool.Select);
-        private void OnToolLine(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private void OnToolLine(object sender, RoutedEventArgs e)
         => SetTool(AnnotationTool.Line);
-        private void OnToolAngle(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private void OnToolAngle(object sender, RoutedEventArgs e)
         => SetTool(AnnotationTool.Angle);
-        private void OnToolArrow(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private void OnToolArrow(object sender, RoutedEventArgs e)
         => SetTool(AnnotationTool.Arrow);
-        private void OnToolText(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private void OnToolText(object sender, RoutedEventArgs e)
         => SetTool(AnnotationTool.Text);
-        private void OnToolFreehand(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private void OnToolFreehand(object sender, RoutedEventArgs e)
         => SetTool(AnnotationTool.Freehand);
-        private void OnToolCalibrate(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private void OnToolCalibrate(object sender, RoutedEventArgs e)
         => SetTool(AnnotationTool.Calibrate);
-        private void OnClearAnnotations(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private void OnClearAnnotations(object sender, RoutedEventArgs e)
         {
             XrayCanvas.Annotations.Clear();
             UpdateAnnotationList();
             XrayCanvas.Redraw();
         }
-        private void OnDeleteSelected(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private void OnDeleteSelected(object sender, RoutedEventArgs e)
         {
             XrayCanvas.Annotations.RemoveSelected();
             UpdateAnnotationList();
             XrayCanvas.Redraw();
         }
         private void OnAnnotationSelected(object sender,
-        global::Avalonia.Controls.SelectionChangedEventArgs e)
+        SelectionChangedEventArgs e)
         {
             XrayCanvas.Annotations.ClearSelection();
             // List positions match annotation positions because UpdateAnnotationList builds the
@@ -304,15 +315,15 @@ namespace ClinicAgent.App {
             var items = XrayCanvas.Annotations.Annotations
             .Select((a, i) =>
             {
-                if (a is global::ClinicAgent.Core.Annotations.LineAnnotation line)
+                if (a is LineAnnotation line)
                     return $"Line: {line.MeasurementText}";
-                if (a is global::ClinicAgent.Core.Annotations.AngleAnnotation angle)
+                if (a is AngleAnnotation angle)
                     return $"Angle: {angle.AngleDegrees:F1}°";
-                if (a is global::ClinicAgent.Core.Annotations.ArrowAnnotation arrow)
+                if (a is ArrowAnnotation arrow)
                     return $"Arrow{(arrow.Label != null ? ": " + arrow.Label : "")}";
-                if (a is global::ClinicAgent.Core.Annotations.TextAnnotation text)
+                if (a is TextAnnotation text)
                     return $"Text: {text.Text}";
-                if (a is global::ClinicAgent.Core.Annotations.FreehandAnnotation)
+                if (a is FreehandAnnotation)
                     return $"Drawing ({i + 1})";
                 return $"Annotation ({i + 1})";
             })
@@ -322,20 +333,20 @@ namespace ClinicAgent.App {
         }
         #endregion
         #region Canvas Interactions
-        private global::SkiaSharp.SKPoint ToImagePoint(global::Avalonia.Point canvasPoint)
+        private SKPoint ToImagePoint(Point canvasPoint)
         {
             // With no image there is no mapping, so an empty point is returned. Every pointer
             // handler also returns early when there is no document.
-            if (_document == null) return global::SkiaSharp.SKPoint.Empty;
+            if (_document == null) return SKPoint.Empty;
             return XrayCanvas.Transform.CanvasToImage(
-            new global::SkiaSharp.SKPoint((float)canvasPoint.X, (float)canvasPoint.Y),
+            new SKPoint((float)canvasPoint.X, (float)canvasPoint.Y),
             (float)XrayCanvas.Bounds.Width,
             (float)XrayCanvas.Bounds.Height,
             _document.PixelWidth,
             _document.PixelHeight);
         }
         private void OnCanvasPointerPressed(object sender,
-        global::Avalonia.Input.PointerPressedEventArgs e)
+        PointerPressedEventArgs e)
         {
             if (_document == null) return;
             var pos = e.GetPosition(XrayCanvas);
@@ -343,13 +354,13 @@ namespace ClinicAgent.App {
             var imgPoint = ToImagePoint(pos);
             // Middle-drag or Shift+left-drag always pans, whatever tool is active. This check runs
             // before the tool switch, so a pan never starts or extends an annotation.
-            if (props.IsMiddleButtonPressed || (props.IsLeftButtonPressed && e.KeyModifiers.HasFlag(global::Avalonia.Input.KeyModifiers.Shift)))
+            if (props.IsMiddleButtonPressed || (props.IsLeftButtonPressed && e.KeyModifiers.HasFlag(KeyModifiers.Shift)))
             {
                 _isPanning = true;
                 // The pan anchor is kept in canvas coordinates, not image coordinates, because the
                 // offset it is compared with is also in canvas units.
-                _dragStart = new global::SkiaSharp.SKPoint((float)pos.X, (float)pos.Y);
-                _panStartOffset = new global::SkiaSharp.SKPoint(XrayCanvas.Transform.OffsetX,
+                _dragStart = new SKPoint((float)pos.X, (float)pos.Y);
+                _panStartOffset = new SKPoint(XrayCanvas.Transform.OffsetX,
                 XrayCanvas.Transform.OffsetY);
                 e.Handled = true;
                 return;
@@ -369,19 +380,19 @@ namespace ClinicAgent.App {
                 case AnnotationTool.Line:
                 case AnnotationTool.Calibrate:
                     _dragStart = imgPoint;
-                    _activeAnnotation = new global::ClinicAgent.Core.Annotations.LineAnnotation
+                    _activeAnnotation = new LineAnnotation
                     {
                         Start = imgPoint,
                         End = imgPoint,
                         Calibration = _calibration,
-                        Color = _currentTool == AnnotationTool.Calibrate ? global::SkiaSharp.SKColors.LimeGreen :
-                        global::SkiaSharp.SKColors.Yellow
+                        Color = _currentTool == AnnotationTool.Calibrate ? SKColors.LimeGreen :
+                        SKColors.Yellow
                     };
                     XrayCanvas.ActiveAnnotation = _activeAnnotation;
                     break;
                 case AnnotationTool.Arrow:
                     _dragStart = imgPoint;
-                    _activeAnnotation = new global::ClinicAgent.Core.Annotations.ArrowAnnotation
+                    _activeAnnotation = new ArrowAnnotation
                     {
                         Start = imgPoint,
                         End = imgPoint
@@ -398,17 +409,17 @@ namespace ClinicAgent.App {
                     {
                         // This preview line has no calibration, and it is never added to the
                         // annotation list.
-                        _activeAnnotation = new global::ClinicAgent.Core.Annotations.LineAnnotation
+                        _activeAnnotation = new LineAnnotation
                         {
                             Start = imgPoint,
                             End = imgPoint,
-                            Color = global::SkiaSharp.SKColors.Orange
+                            Color = SKColors.Orange
                         };
                         XrayCanvas.ActiveAnnotation = _activeAnnotation;
                     }
                     else if (_anglePoints.Count == 2)
                     {
-                        _activeAnnotation = new global::ClinicAgent.Core.Annotations.AngleAnnotation
+                        _activeAnnotation = new AngleAnnotation
                         {
                             Vertex = _anglePoints[0],
                             Arm1End = _anglePoints[1],
@@ -418,7 +429,7 @@ namespace ClinicAgent.App {
                     }
                     else if (_anglePoints.Count >= 3)
                     {
-                        var angleAnnotation = new global::ClinicAgent.Core.Annotations.AngleAnnotation
+                        var angleAnnotation = new AngleAnnotation
                         {
                             Vertex = _anglePoints[0],
                             Arm1End = _anglePoints[1],
@@ -436,7 +447,7 @@ namespace ClinicAgent.App {
                     OnTextToolClick(imgPoint);
                     break;
                 case AnnotationTool.Freehand:
-                    var freehand = new global::ClinicAgent.Core.Annotations.FreehandAnnotation();
+                    var freehand = new FreehandAnnotation();
                     freehand.AddPoint(imgPoint);
                     _activeAnnotation = freehand;
                     XrayCanvas.ActiveAnnotation = _activeAnnotation;
@@ -444,7 +455,7 @@ namespace ClinicAgent.App {
             }
         }
         private void OnCanvasPointerMoved(object sender,
-        global::Avalonia.Input.PointerEventArgs e)
+        PointerEventArgs e)
         {
             if (_document == null) return;
             var pos = e.GetPosition(XrayCanvas);
@@ -452,7 +463,7 @@ namespace ClinicAgent.App {
             StatusPosition.Text = $"X: {imgPoint.X:F0}  Y: {imgPoint.Y:F0}";
             if (_isPanning && _dragStart.HasValue)
             {
-                var current = new global::SkiaSharp.SKPoint((float)pos.X, (float)pos.Y);
+                var current = new SKPoint((float)pos.X, (float)pos.Y);
                 // The new offset is the offset at press time plus the pointer's total movement
                 // since then. For example, a start offset of 100 with a drag from x=50 to x=80
                 // gives 130. This avoids drift from adding up per-move deltas.
@@ -464,28 +475,28 @@ namespace ClinicAgent.App {
             }
             switch (_activeAnnotation)
             {
-                case global::ClinicAgent.Core.Annotations.LineAnnotation line:
+                case LineAnnotation line:
                     line.End = imgPoint;
                     XrayCanvas.Redraw();
                     break;
-                case global::ClinicAgent.Core.Annotations.ArrowAnnotation arrow:
+                case ArrowAnnotation arrow:
                     arrow.End = imgPoint;
                     XrayCanvas.Redraw();
                     break;
                 // The second arm follows the pointer only between the second and third clicks.
                 // Once three points exist, the angle has already been committed.
-                case global::ClinicAgent.Core.Annotations.AngleAnnotation angle when _anglePoints.Count == 2:
+                case AngleAnnotation angle when _anglePoints.Count == 2:
                     angle.Arm2End = imgPoint;
                     XrayCanvas.Redraw();
                     break;
-                case global::ClinicAgent.Core.Annotations.FreehandAnnotation freehand:
+                case FreehandAnnotation freehand:
                     freehand.AddPoint(imgPoint);
                     XrayCanvas.Redraw();
                     break;
             }
         }
         private void OnCanvasPointerReleased(object sender,
-        global::Avalonia.Input.PointerReleasedEventArgs e)
+        PointerReleasedEventArgs e)
         {
             // Ending a pan returns early, so releasing after a pan never commits an annotation.
             if (_isPanning)
@@ -501,11 +512,11 @@ namespace ClinicAgent.App {
             switch (_currentTool)
             {
                 case AnnotationTool.Line:
-                    if (_activeAnnotation is global::ClinicAgent.Core.Annotations.LineAnnotation line)
+                    if (_activeAnnotation is LineAnnotation line)
                     {
                         // Drags of 3 image pixels or less are treated as clicks and discarded, so
                         // stray clicks do not leave zero-length lines.
-                        if (global::ClinicAgent.Core.Annotations.AnnotationBase.Distance(line.Start,
+                        if (AnnotationBase.Distance(line.Start,
                         line.End) > 3)
                         {
                             // Every committed line refers to the same calibration instance, so
@@ -520,9 +531,9 @@ namespace ClinicAgent.App {
                     XrayCanvas.Redraw();
                     break;
                 case AnnotationTool.Calibrate:
-                    if (_activeAnnotation is global::ClinicAgent.Core.Annotations.LineAnnotation calLine)
+                    if (_activeAnnotation is LineAnnotation calLine)
                     {
-                        if (global::ClinicAgent.Core.Annotations.AnnotationBase.Distance(calLine.Start,
+                        if (AnnotationBase.Distance(calLine.Start,
                         calLine.End) >
                         3)
                         {
@@ -536,9 +547,9 @@ namespace ClinicAgent.App {
                     XrayCanvas.Redraw();
                     break;
                 case AnnotationTool.Arrow:
-                    if (_activeAnnotation is global::ClinicAgent.Core.Annotations.ArrowAnnotation arrow)
+                    if (_activeAnnotation is ArrowAnnotation arrow)
                     {
-                        if (global::ClinicAgent.Core.Annotations.AnnotationBase.Distance(arrow.Start,
+                        if (AnnotationBase.Distance(arrow.Start,
                         arrow.End) > 3)
                         {
                             XrayCanvas.Annotations.Add(arrow);
@@ -552,7 +563,7 @@ namespace ClinicAgent.App {
                 case AnnotationTool.Freehand:
                     // A freehand stroke needs more than two points to be kept. The press adds the
                     // first point and each move adds one more.
-                    if (_activeAnnotation is global::ClinicAgent.Core.Annotations.FreehandAnnotation fh &&
+                    if (_activeAnnotation is FreehandAnnotation fh &&
                     fh.Points.Count > 2)
                     {
                         XrayCanvas.Annotations.Add(fh);
@@ -567,7 +578,7 @@ namespace ClinicAgent.App {
             _dragStart = null;
         }
         private void OnCanvasWheelChanged(object sender,
-        global::Avalonia.Input.PointerWheelEventArgs e)
+        PointerWheelEventArgs e)
         {
             // A purely horizontal scroll has no vertical delta and leaves the zoom as it is.
             if (_document == null || e.Delta.Y == 0) return;
@@ -576,7 +587,7 @@ namespace ClinicAgent.App {
             // one notch down divides by 1.15, so an up and then a down return to the same scale.
             var zoomFactor = e.Delta.Y > 0 ? 1.15f : 1.0f / 1.15f;
             XrayCanvas.Transform.ZoomAt(zoomFactor,
-            new global::SkiaSharp.SKPoint((float)pos.X, (float)pos.Y),
+            new SKPoint((float)pos.X, (float)pos.Y),
             (float)XrayCanvas.Bounds.Width,
             (float)XrayCanvas.Bounds.Height,
             _document.PixelWidth,
@@ -596,32 +607,32 @@ namespace ClinicAgent.App {
         /// async void: the pointer handler does not wait for the dialog, and the point is captured
         /// at click time.
         /// </summary>
-        private async void OnTextToolClick(global::SkiaSharp.SKPoint imgPoint)
+        private async void OnTextToolClick(SKPoint imgPoint)
         {
-            var dialog = new global::Avalonia.Controls.Window
+            var dialog = new Window
             {
                 Title = "Add Text",
                 Width = 300,
                 Height = 150,
-                WindowStartupLocation = global::Avalonia.Controls.WindowStartupLocation.CenterOwner,
-                Background = global::Avalonia.Media.Brushes.White
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Background = Brushes.White
             };
-            var textBox = new global::Avalonia.Controls.TextBox
+            var textBox = new TextBox
             {
-                Margin = new global::Avalonia.Thickness(16),
+                Margin = new Thickness(16),
                 Watermark = "Enter text..."
             };
-            var okButton = new global::Avalonia.Controls.Button
+            var okButton = new Button
             {
                 Content = "OK",
-                Background = new global::Avalonia.Media.SolidColorBrush(
-            global::Avalonia.Media.Color.Parse("#3B82F6")),
-                Foreground = global::Avalonia.Media.Brushes.White,
-                Margin = new global::Avalonia.Thickness(16, 0),
-                HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Stretch,
-                Padding = new global::Avalonia.Thickness(16, 6)
+                Background = new SolidColorBrush(
+            Color.Parse("#3B82F6")),
+                Foreground = Brushes.White,
+                Margin = new Thickness(16, 0),
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                Padding = new Thickness(16, 6)
             };
-            var panel = new global::Avalonia.Controls.StackPanel
+            var panel = new StackPanel
             {
                 Spacing = 8,
                 Children = { textBox, okButton }
@@ -638,7 +649,7 @@ namespace ClinicAgent.App {
             await dialog.ShowDialog(this);
             if (!string.IsNullOrWhiteSpace(result))
             {
-                var textAnnotation = new global::ClinicAgent.Core.Annotations.TextAnnotation
+                var textAnnotation = new TextAnnotation
                 {
                     Position = imgPoint,
                     Text = result
@@ -648,38 +659,38 @@ namespace ClinicAgent.App {
                 XrayCanvas.Redraw();
             }
         }
-        private async void OnCalibrationLineDrawn(global::ClinicAgent.Core.Annotations.LineAnnotation line)
+        private async void OnCalibrationLineDrawn(LineAnnotation line)
         {
-            var dialog = new global::Avalonia.Controls.Window
+            var dialog = new Window
             {
                 Title = "Calibrate Measurement",
                 Width = 350,
                 Height = 180,
-                WindowStartupLocation = global::Avalonia.Controls.WindowStartupLocation.CenterOwner,
-                Background = global::Avalonia.Media.Brushes.White
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Background = Brushes.White
             };
-            var prompt = new global::Avalonia.Controls.TextBlock
+            var prompt = new TextBlock
             {
                 Text =
                 $"Line drawn: {line.PixelLength:F0} pixels\nEnter the real-world length in mm:",
-                Margin = new global::Avalonia.Thickness(16)
+                Margin = new Thickness(16)
             };
-            var numBox = new global::Avalonia.Controls.TextBox
+            var numBox = new TextBox
             {
-                Margin = new global::Avalonia.Thickness(16, 0),
+                Margin = new Thickness(16, 0),
                 Watermark = "e.g. 10.0"
             };
-            var confirmBtn = new global::Avalonia.Controls.Button
+            var confirmBtn = new Button
             {
                 Content = "Calibrate",
-                Background = new global::Avalonia.Media.SolidColorBrush(
-            global::Avalonia.Media.Color.Parse("#10B981")),
-                Foreground = global::Avalonia.Media.Brushes.White,
-                Margin = new global::Avalonia.Thickness(16, 8),
-                HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Stretch,
-                Padding = new global::Avalonia.Thickness(16, 6)
+                Background = new SolidColorBrush(
+            Color.Parse("#10B981")),
+                Foreground = Brushes.White,
+                Margin = new Thickness(16, 8),
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                Padding = new Thickness(16, 6)
             };
-            var panel = new global::Avalonia.Controls.StackPanel
+            var panel = new StackPanel
             {
                 Children = { prompt, numBox, confirmBtn }
             };
@@ -701,8 +712,8 @@ namespace ClinicAgent.App {
             {
                 _calibration.CalibrateFromKnownLength(line.PixelLength, mmValue.Value);
                 StatusCalibration.Text = $"Calibrated: {_calibration.MmPerPixel:F4} mm/px";
-                StatusCalibration.Foreground = new global::Avalonia.Media.SolidColorBrush(
-                global::Avalonia.Media.Color.Parse("#10B981"));
+                StatusCalibration.Foreground = new SolidColorBrush(
+                Color.Parse("#10B981"));
                 CalibrationInfo.Text = $"Scale: {_calibration.MmPerPixel:F4} mm per pixel";
                 UpdateAnnotationList();
                 XrayCanvas.Redraw();
@@ -710,7 +721,7 @@ namespace ClinicAgent.App {
         }
         #endregion
         #region Save Operations
-        private async void OnSaveOriginal(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private async void OnSaveOriginal(object sender, RoutedEventArgs e)
         {
             if (_document == null || _apiClient == null)
                 return;
@@ -720,12 +731,12 @@ namespace ClinicAgent.App {
                 BtnSaveOriginal.Content = "Uploading...";
                 // Images loaded from bytes have no source path, so "xray.jpg" is used as the
                 // upload name.
-                var fileName = System.IO.Path.GetFileName(_document.SourcePath ?? "xray.jpg");
+                var fileName = Path.GetFileName(_document.SourcePath ?? "xray.jpg");
                 var result = await _apiClient.UploadXrayAsync(_document.RawBytes, fileName,
                 _document.MimeType);
                 BtnSaveOriginal.Content = result != null ? "Saved!" : "Failed";
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 BtnSaveOriginal.Content = $"Error: {ex.Message}";
             }
@@ -733,13 +744,13 @@ namespace ClinicAgent.App {
             {
                 // The result text stays on the button for 2 seconds. The button remains disabled
                 // until then, so a second upload cannot start in the meantime.
-                await global::System.Threading.Tasks.Task.Delay(2000);
+                await Task.Delay(2000);
                 BtnSaveOriginal.IsEnabled = true;
                 BtnSaveOriginal.Content = "Save Original";
             }
         }
         private async void OnSaveAnnotated(object sender,
-        global::Avalonia.Interactivity.RoutedEventArgs e)
+        RoutedEventArgs e)
         {
             if (_document == null || _apiClient == null)
                 return;
@@ -747,7 +758,7 @@ namespace ClinicAgent.App {
             if (XrayCanvas.Annotations.Count == 0)
             {
                 BtnSaveAnnotated.Content = "No annotations to save";
-                await global::System.Threading.Tasks.Task.Delay(2000);
+                await Task.Delay(2000);
                 BtnSaveAnnotated.Content = "Save with Annotations";
                 return;
             }
@@ -759,48 +770,48 @@ namespace ClinicAgent.App {
                 // zoom and pan are not part of the saved image.
                 using var annotatedBitmap = XrayCanvas.Annotations.BurnInto(_document.OriginalBitmap,
                 XrayCanvas.Adjustments);
-                using var image = global::SkiaSharp.SKImage.FromBitmap(annotatedBitmap);
+                using var image = SKImage.FromBitmap(annotatedBitmap);
                 // PNG is lossless, so the quality value of 95 only matters when encoding JPEG.
-                using var data = image.Encode(global::SkiaSharp.SKEncodedImageFormat.Png, 95);
+                using var data = image.Encode(SKEncodedImageFormat.Png, 95);
                 var bytes = data.ToArray();
                 BtnSaveAnnotated.Content = "Uploading...";
                 // The server copy is always PNG. The name is the source name without its extension
                 // plus "_annotated.png", or "xray_annotated.png" when there is no source path.
-                var fileName = System.IO.Path.GetFileNameWithoutExtension(_document.SourcePath ??
+                var fileName = Path.GetFileNameWithoutExtension(_document.SourcePath ??
                 "xray") + "_annotated.png";
                 var result = await _apiClient.UploadXrayAsync(bytes, fileName, "image/png");
                 BtnSaveAnnotated.Content = result != null ? "Saved!" : "Failed";
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 BtnSaveAnnotated.Content = $"Error: {ex.Message}";
             }
             finally
             {
-                await global::System.Threading.Tasks.Task.Delay(2000);
+                await Task.Delay(2000);
                 BtnSaveAnnotated.IsEnabled = true;
                 BtnSaveAnnotated.Content = "Save with Annotations";
             }
         }
-        private async void OnExportToFile(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private async void OnExportToFile(object sender, RoutedEventArgs e)
         {
             if (_document == null) return;
-            var topLevel = global::Avalonia.Controls.TopLevel.GetTopLevel(this);
+            var topLevel = TopLevel.GetTopLevel(this);
             if (topLevel == null) return;
             var storage = topLevel.StorageProvider;
-            var file = await storage.SaveFilePickerAsync(new global::Avalonia.Platform.Storage.FilePickerSaveOptions
+            var file = await storage.SaveFilePickerAsync(new FilePickerSaveOptions
             {
                 Title = "Export X-Ray",
-                SuggestedFileName = System.IO.Path.GetFileNameWithoutExtension(_document.SourcePath ??
+                SuggestedFileName = Path.GetFileNameWithoutExtension(_document.SourcePath ??
                 "xray") +
                 (XrayCanvas.Annotations.Count > 0 ? "_annotated" : "") + ".png",
                 FileTypeChoices = new[]
                 {
-                new global::Avalonia.Platform.Storage.FilePickerFileType("PNG Image")
+                new FilePickerFileType("PNG Image")
                 {
                     Patterns = new[] { "*.png" }
                 },
-                new global::Avalonia.Platform.Storage.FilePickerFileType("JPEG Image")
+                new FilePickerFileType("JPEG Image")
                 {
                     Patterns = new[] { "*.jpg" }
                 }
@@ -809,7 +820,7 @@ namespace ClinicAgent.App {
             if (file == null) return;
             try
             {
-                global::SkiaSharp.SKBitmap exportBitmap;
+                SKBitmap exportBitmap;
                 bool disposeBitmap;
                 // A new bitmap is rendered whenever there are annotations or any non-default
                 // adjustment. Otherwise the document's own bitmap is encoded as it is.
@@ -835,39 +846,39 @@ namespace ClinicAgent.App {
                 // A rendered bitmap is disposed when this block ends, whether or not the write
                 // succeeds.
                 using var rendered = disposeBitmap ? exportBitmap : null;
-                using var image = global::SkiaSharp.SKImage.FromBitmap(exportBitmap);
+                using var image = SKImage.FromBitmap(exportBitmap);
                 // The format is chosen from the chosen file's extension. Only ".jpg" gives JPEG;
                 // any other extension, including ".jpeg", is written as PNG.
                 var fmt = file.Path.LocalPath.EndsWith(".jpg",
                 StringComparison.OrdinalIgnoreCase)
-                ? global::SkiaSharp.SKEncodedImageFormat.Jpeg
-                : global::SkiaSharp.SKEncodedImageFormat.Png;
+                ? SKEncodedImageFormat.Jpeg
+                : SKEncodedImageFormat.Png;
                 using var data = image.Encode(fmt, 95);
                 await using var stream = await file.OpenWriteAsync();
                 data.SaveTo(stream);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // The error is shown in the title for 3 seconds, then the previous title comes
                 // back.
                 var origTitle = Title;
                 Title = $"Export error: {ex.Message}";
-                await global::System.Threading.Tasks.Task.Delay(3000);
+                await Task.Delay(3000);
                 Title = origTitle;
             }
         }
-        private async void OnOpenFile(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private async void OnOpenFile(object sender, RoutedEventArgs e)
         {
-            var topLevel = global::Avalonia.Controls.TopLevel.GetTopLevel(this);
+            var topLevel = TopLevel.GetTopLevel(this);
             if (topLevel == null) return;
             var storage = topLevel.StorageProvider;
-            var files = await storage.OpenFilePickerAsync(new global::Avalonia.Platform.Storage.FilePickerOpenOptions
+            var files = await storage.OpenFilePickerAsync(new FilePickerOpenOptions
             {
                 Title = "Open X-Ray Image",
                 AllowMultiple = false,
                 FileTypeFilter = new[]
                 {
-                new global::Avalonia.Platform.Storage.FilePickerFileType("X-Ray Images")
+                new FilePickerFileType("X-Ray Images")
                 {
                     // The filter accepts these extensions, but whether each one loads depends on
                     // XrayImageDocument.LoadFromFile. A failure only shows in the title.
@@ -885,18 +896,18 @@ namespace ClinicAgent.App {
                 LoadImage(files[0].Path.LocalPath);
             }
         }
-        private void OnCloseWindow(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private void OnCloseWindow(object sender, RoutedEventArgs e)
         {
             Close();
         }
-        private void OnAbout(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        private void OnAbout(object sender, RoutedEventArgs e)
         {
             var aboutWindow = new AboutWindow();
             aboutWindow.ShowDialog(this);
         }
         #endregion
         #region Cleanup
-        protected override void OnClosed(System.EventArgs e)
+        protected override void OnClosed(EventArgs e)
         {
             // The document is disposed when the window closes, so its bitmaps are freed.
             _document?.Dispose();
