@@ -258,7 +258,7 @@ namespace ClinicAgent.App {
             Color.Parse("#3D3D5C"));
             foreach (var btn in _toolButtons)
                 btn.Background = inactive;
-            var member = _currentTool switch
+            var index = _currentTool switch
             {
                 AnnotationTool.Select => 0,
                 AnnotationTool.Line => 1,
@@ -270,8 +270,8 @@ namespace ClinicAgent.App {
                 _ => -1
             };
             // A tool with no button gives -1. In that case every button stays inactive.
-            if (member >= 0 && member < _toolButtons.Length)
-                _toolButtons[member].Background = active;
+            if (index >= 0 && index < _toolButtons.Length)
+                _toolButtons[index].Background = active;
         }
         private void OnToolSelect(object sender, RoutedEventArgs e)
         => SetTool(AnnotationTool.Select);
