@@ -135,19 +135,19 @@ public class XrayImageDocument : IDisposable
     private static void Decode8BitGrayscale(
         SKBitmap bitmap, byte[] pixels, int width, int height, bool invert)
     {
-        var bgraPixels = new byte[width * height * 4];
+        var rgbaPixels = new byte[width * height * 4];
         int maxPixels = width * height;
         // Short pixel data leaves the remaining pixels zeroed, which means transparent black.
         for (int i = 0; i < maxPixels && i < pixels.Length; i++)
         {
             byte gray = invert ? (byte)(255 - pixels[i]) : pixels[i];
             int idx = i * 4;
-            bgraPixels[idx + 0] = gray;
-            bgraPixels[idx + 1] = gray;
-            bgraPixels[idx + 2] = gray;
-            bgraPixels[idx + 3] = 255;
+            rgbaPixels[idx + 0] = gray;
+            rgbaPixels[idx + 1] = gray;
+            rgbaPixels[idx + 2] = gray;
+            rgbaPixels[idx + 3] = 255;
         }
-        Marshal.Copy(bgraPixels, 0, bitmap.GetPixels(), bgraPixels.Length);
+        Marshal.Copy(rgbaPixels, 0, bitmap.GetPixels(), rgbaPixels.Length);
         bitmap.NotifyPixelsChanged();
     }
 
@@ -192,7 +192,7 @@ public class XrayImageDocument : IDisposable
         double highWindow = center + wndWidth / 2.0 - lowWindow;
         if (highWindow <= 0) highWindow = 1;
 
-        var bgraPixels = new byte[totalPixels * 4];
+        var rgbaPixels = new byte[totalPixels * 4];
         for (int i = 0; i < totalPixels && i * 2 + 1 < pixels.Length; i++)
         {
             int val = BitConverter.ToUInt16(pixels, i * 2) & bitsStoredMask;
@@ -203,13 +203,13 @@ public class XrayImageDocument : IDisposable
             byte gray = (byte)Math.Clamp(normalized * 255.0, 0, 255);
 
             int idx = i * 4;
-            bgraPixels[idx + 0] = gray;
-            bgraPixels[idx + 1] = gray;
-            bgraPixels[idx + 2] = gray;
-            bgraPixels[idx + 3] = 255;
+            rgbaPixels[idx + 0] = gray;
+            rgbaPixels[idx + 1] = gray;
+            rgbaPixels[idx + 2] = gray;
+            rgbaPixels[idx + 3] = 255;
         }
 
-        Marshal.Copy(bgraPixels, 0, bitmap.GetPixels(), bgraPixels.Length);
+        Marshal.Copy(rgbaPixels, 0, bitmap.GetPixels(), rgbaPixels.Length);
         bitmap.NotifyPixelsChanged();
     }
 
@@ -217,7 +217,7 @@ public class XrayImageDocument : IDisposable
         SKBitmap bitmap, byte[] pixels, int width, int height, int bytesPerSample)
     {
         int totalPixels = width * height;
-        var bgraPixels = new byte[totalPixels * 4];
+        var rgbaPixels = new byte[totalPixels * 4];
 
         for (int i = 0; i < totalPixels; i++)
         {
@@ -227,14 +227,14 @@ public class XrayImageDocument : IDisposable
 
             int dstIdx = i * 4;
             // Bytes are copied in source order into an Rgba8888 bitmap, so R, G and B stay in
-            // place despite the buffer name.
-            bgraPixels[dstIdx + 0] = pixels[srcIdx + 0 * bytesPerSample]; // R
-            bgraPixels[dstIdx + 1] = pixels[srcIdx + 1 * bytesPerSample]; // G
-            bgraPixels[dstIdx + 2] = pixels[srcIdx + 2 * bytesPerSample]; // B
-            bgraPixels[dstIdx + 3] = 255;
+            // place.
+            rgbaPixels[dstIdx + 0] = pixels[srcIdx + 0 * bytesPerSample]; // R
+            rgbaPixels[dstIdx + 1] = pixels[srcIdx + 1 * bytesPerSample]; // G
+            rgbaPixels[dstIdx + 2] = pixels[srcIdx + 2 * bytesPerSample]; // B
+            rgbaPixels[dstIdx + 3] = 255;
         }
 
-        Marshal.Copy(bgraPixels, 0, bitmap.GetPixels(), bgraPixels.Length);
+        Marshal.Copy(rgbaPixels, 0, bitmap.GetPixels(), rgbaPixels.Length);
         bitmap.NotifyPixelsChanged();
     }
 
