@@ -188,9 +188,9 @@ public class XrayImageDocument : IDisposable
         }
 
         double lowWindow = center - wndWidth / 2.0;
-        // This is the window span (high minus low), used as the divisor below.
-        double highWindow = center + wndWidth / 2.0 - lowWindow;
-        if (highWindow <= 0) highWindow = 1;
+        // The window span (high minus low), used as the divisor below.
+        double windowSpan = center + wndWidth / 2.0 - lowWindow;
+        if (windowSpan <= 0) windowSpan = 1;
 
         var rgbaPixels = new byte[totalPixels * 4];
         for (int i = 0; i < totalPixels && i * 2 + 1 < pixels.Length; i++)
@@ -198,7 +198,7 @@ public class XrayImageDocument : IDisposable
             int val = BitConverter.ToUInt16(pixels, i * 2) & bitsStoredMask;
             if (signed && val > bitsStoredMask / 2) val -= (bitsStoredMask + 1);
 
-            double normalized = (val - lowWindow) / highWindow;
+            double normalized = (val - lowWindow) / windowSpan;
             if (invert) normalized = 1.0 - normalized;
             byte gray = (byte)Math.Clamp(normalized * 255.0, 0, 255);
 
