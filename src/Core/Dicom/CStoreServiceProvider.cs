@@ -67,14 +67,14 @@ public class CStoreServiceProvider : DicomService, IDicomServiceProvider, IDicom
             return new DicomCStoreResponse(request, DicomStatus.ProcessingFailure);
         }
 
-        string? dupOf = null;
+        string? hash = null;
         try
         {
             await request.File.SaveAsync(tempFile);
 
             // Hash dedupe: skip if this exact file was uploaded recently
-            dupOf = await ctx.HashStore.CheckAndMarkAsync(tempFile);
-            if (dupOf == null)
+            hash = await ctx.HashStore.CheckAndMarkAsync(tempFile);
+            if (hash == null)
             {
                 Log.Information("DICOM C-STORE skipping duplicate: {SopUid}", request.SOPInstanceUID.UID);
                 return new DicomCStoreResponse(request, DicomStatus.Success);
@@ -105,7 +105,7 @@ public class CStoreServiceProvider : DicomService, IDicomServiceProvider, IDicom
         {
             Log.Error(ex, "Failed to process DICOM C-STORE for {SopUid}", request.SOPInstanceUID.UID);
             // Not uploaded, so the device's retry of the same image is taken, not skipped.
-            if (dupOf != null) await ctx.HashStore.ForgetAsync(dupOf);
+            if (hash != null) await ctx.HashStore.ForgetAsync(hash);
             return new DicomCStoreResponse(request, DicomStatus.ProcessingFailure);
         }
     }

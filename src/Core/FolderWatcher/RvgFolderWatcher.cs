@@ -148,7 +148,7 @@ public class RvgFolderWatcher : IDisposable
             _processingFiles.Add(filePath);
         }
 
-        string? dupOf = null;
+        string? hash = null;
         try
         {
             // Wait for file to be fully written (RVG may still be writing)
@@ -157,8 +157,8 @@ public class RvgFolderWatcher : IDisposable
             if (!File.Exists(filePath)) return;
 
             // Hash dedupe: skip if this exact file was uploaded recently
-            dupOf = await _hashStore.CheckAndMarkAsync(filePath);
-            if (dupOf == null)
+            hash = await _hashStore.CheckAndMarkAsync(filePath);
+            if (hash == null)
             {
                 Log.Information("Skipping duplicate file: {File} (hash already uploaded)",
                     Path.GetFileName(filePath));
@@ -183,7 +183,7 @@ public class RvgFolderWatcher : IDisposable
         {
             Log.Error(ex, "Failed to upload {File}", filePath);
             // Not uploaded after all, so the same file arriving again is not skipped as a duplicate.
-            if (dupOf != null) await _hashStore.ForgetAsync(dupOf);
+            if (hash != null) await _hashStore.ForgetAsync(hash);
         }
         finally
         {
